@@ -1,0 +1,41 @@
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace DisplayStatus
+{
+	/// <summary>
+	/// Wrapper class to handle reading and writing ini files
+	/// </summary>
+    internal class IniFile
+    {
+        public string path;
+
+        [DllImport("kernel32")]
+        private static extern long WritePrivateProfileString(string section,string key,string val,string filePath);
+
+        [DllImport("kernel32")]
+        private static extern int GetPrivateProfileString(string section,string key,string def, StringBuilder retVal,int size,string filePath);
+
+        public IniFile(string INIPath)
+        {
+            path = INIPath;
+        }
+
+        public void IniWriteValue(string Section,string Key,string Value)
+        {
+            WritePrivateProfileString(Section,Key,Value,this.path);
+        }
+
+        /// <summary>
+        /// Values are read into a 255-character buffer, so longer values come back cut off. A
+        /// missing key or file returns "".
+        /// </summary>
+        public string IniReadValue(string Section,string Key)
+        {
+            StringBuilder temp = new StringBuilder(255);
+            IniFile.GetPrivateProfileString(Section,Key,"",temp, 255, this.path);
+            return temp.ToString();
+        }
+    }
+
+}
