@@ -30,7 +30,7 @@ namespace DisplayStatus
         internal Config()
         {
             int retryCounter = 10; // seconds
-            while (path == null && retryCounter > 0)
+            while (surpro2 == null && retryCounter > 0)
             {
                 try
                 {

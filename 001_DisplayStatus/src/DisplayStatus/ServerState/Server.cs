@@ -53,13 +53,14 @@ namespace DisplayStatus.ServerState
 				LastServerState = value; 
 				NewServerStatusEvent(this);
 				// Marking the server as not responding disables every camera and clears its
-				// offline statistics. Each StateChange call here sets ServerState back to "Server
-				// Responding" through StateChange.
+				// offline statistics. The cameras are set directly, as StateChange would mark the
+				// server responding again.
 				if (value == "Server Not Responding")
 				{
 					foreach (Camera c in cameras.Values)
 					{
-						StateChange(c.Id, "Disabled");
+						c.state = "Disabled";
+						NewStatusEvent(c);
 						c.offLineTickStart = 0;
 						c.offLineTicks = 0;
 						c.offLineCount = 0;

@@ -25,6 +25,18 @@ namespace VideoOS.CentralSession
         internal string data;
         internal XQueue retQueue;
         internal string parm;
+
+        // Message ids; HostSession compares and sends the same literals.
+        internal class Id
+        {
+            internal const string IN_DATA = "IN_DATA";
+            internal const string IN_DISCONNECT = "IN_DISCONNECT";
+            internal const string IN_DISCONNECTED = "IN_DISCONNECTED";
+            internal const string OUT_CONNECT = "OUT_CONNECT";
+            internal const string OUT_DISCONNECT = "OUT_DISCONNECT";
+            internal const string OUT_STATISTICS = "OUT_STATISTICS";
+            internal const string OUT_SHUTDOWN = "OUT_SHUTDOWN";
+        }
     }
 
 }

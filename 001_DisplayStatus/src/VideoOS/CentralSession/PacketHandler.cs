@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Xml;
 using System.Timers;
 using VideoOS.CentralSession;
-using VideoOS.DisplayStatus.ServerState;
+using DisplayStatus.ServerState;
 using System.Diagnostics;
 
 namespace VideoOS.CentralSession
@@ -100,7 +100,7 @@ namespace VideoOS.CentralSession
                                 }
                                 else
                                 {
-                                    VideoOS.DisplayStatus.Util.Log.Info("PacketHandler", "could not connect to:" + m.addr);
+                                    DisplayStatus.Util.Log.Info("PacketHandler", "could not connect to:" + m.addr);
 
                                     ServerController.Instance.setState(m.guid, ServerSessionInfo.SessionState.closed);
                                 }
@@ -145,7 +145,7 @@ namespace VideoOS.CentralSession
             catch(Exception ex)
             {
                 Console.WriteLine("PacketHandler exception: " + ex);
-                VideoOS.DisplayStatus.Util.Log.Error("PacketHandler", "exception: " + ex);
+                DisplayStatus.Util.Log.Error("PacketHandler", "exception: " + ex);
             }
         }
         
@@ -260,9 +260,9 @@ namespace VideoOS.CentralSession
                                             if(statobjstatus == "Disabled")
                                                 statobjstatus = "Stopped";
 
-                                            VideoOS.DisplayStatus.Util.Log.Debug("PacketHandler", "Status:" + statobjname + "  " + statobjstatus);
+                                            DisplayStatus.Util.Log.Debug("PacketHandler", "Status:" + statobjname + "  " + statobjstatus);
 
-                                            VideoOS.DisplayStatus.ServerState.Server s1 = ServerController.Instance.getServer(serverGuid);
+                                            DisplayStatus.ServerState.Server s1 = ServerController.Instance.getServer(serverGuid);
 
                                             if (s1 != null)
                                                 s1.StateChange(statobjid, statobjstatus);
@@ -272,7 +272,7 @@ namespace VideoOS.CentralSession
                                             //handle server state message
                                             string serverStatus = base_n2["status"].InnerText;
 
-                                            VideoOS.DisplayStatus.ServerState.Server bubbleServer = ServerController.Instance.getServer(serverGuid);
+                                            DisplayStatus.ServerState.Server bubbleServer = ServerController.Instance.getServer(serverGuid);
 
                                             if (bubbleServer != null)
                                                 bubbleServer.ServerState = serverStatus;
@@ -322,7 +322,7 @@ namespace VideoOS.CentralSession
                                                 ssoSaved = 2; //login NOK
                                                 System.Xml.XmlNode errorNode = getNode(getNode(ch, "object"), "error"); 
                                                 if(errorNode != null)
-                                                  VideoOS.DisplayStatus.Util.Log.Info("PacketHandler", "Server Login failed, server text:" + errorNode.InnerText);
+                                                  DisplayStatus.Util.Log.Info("PacketHandler", "Server Login failed, server text:" + errorNode.InnerText);
 
                                                 // A rejected sign-in asks for a disconnect through
                                                 // the handler's own queue. The closed state then
@@ -393,7 +393,7 @@ namespace VideoOS.CentralSession
                                             System.Xml.XmlNode base_n3 = getNode(ch,"base");
                                             if (base_n3 != null && base_n3.InnerText == "Error")
                                             {
-                                                VideoOS.DisplayStatus.Util.Log.Info("PacketHandler", "Server:" + serverAddress + " returned XML base with error:" + getNode(ch, "error").InnerText);
+                                                DisplayStatus.Util.Log.Info("PacketHandler", "Server:" + serverAddress + " returned XML base with error:" + getNode(ch, "error").InnerText);
                                             }
                                         }
                                         break;
@@ -447,7 +447,7 @@ namespace VideoOS.CentralSession
                             if(ssoSaved == 0 && ssoId != "")
                             {
                                 //now reply success on client
-                                VideoOS.DisplayStatus.ServerState.Server s1 = ServerController.Instance.getServer(serverGuid);
+                                DisplayStatus.ServerState.Server s1 = ServerController.Instance.getServer(serverGuid);
 
                                 if(s1!=null)
                                 {
@@ -535,10 +535,10 @@ namespace VideoOS.CentralSession
             }
             catch (Exception ex)
             {
-                VideoOS.DisplayStatus.Util.Log.Error("PacketHandler", "UnpackStatusList:" + ex.Message);
+                DisplayStatus.Util.Log.Error("PacketHandler", "UnpackStatusList:" + ex.Message);
             }
 
-            VideoOS.DisplayStatus.ServerState.Server s = ServerController.Instance.getServer(serverGuid);
+            DisplayStatus.ServerState.Server s = ServerController.Instance.getServer(serverGuid);
 
             if (s != null)
                 s.UpdateItemAvailableList(listOfIds);
@@ -585,7 +585,7 @@ namespace VideoOS.CentralSession
                 }
             }
 
-            VideoOS.DisplayStatus.ServerState.Server s = ServerController.Instance.getServer(serverGuid);
+            DisplayStatus.ServerState.Server s = ServerController.Instance.getServer(serverGuid);
 
             if (s != null)
             {
@@ -626,7 +626,7 @@ namespace VideoOS.CentralSession
 
             if (classification == "CameraElement" && id != null)
             {
-                VideoOS.DisplayStatus.ServerState.Server s = ServerController.Instance.getServer(serverGuid);
+                DisplayStatus.ServerState.Server s = ServerController.Instance.getServer(serverGuid);
 
                 if (s != null)
                     s.CameraStat(id, info);

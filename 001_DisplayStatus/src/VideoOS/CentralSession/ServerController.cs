@@ -1,10 +1,10 @@
 using System;
 using System.Windows.Forms;
 using System.Timers;
-using VideoOS.DisplayStatus.ServerState;
+using DisplayStatus.ServerState;
 using System.ServiceProcess;
 using System.Collections;
-using VideoOS.DisplayStatus.Util;
+using DisplayStatus.Util;
 
 namespace VideoOS.CentralSession
 {
@@ -61,7 +61,7 @@ namespace VideoOS.CentralSession
                     lock (this.SyncRoot)
                     {
                         //loop target servers
-                        foreach(VideoOS.DisplayStatus.ServerState.Server s in this.servers.Values)
+                        foreach(DisplayStatus.ServerState.Server s in this.servers.Values)
                         {
                             guid = s.GuidHost;
                                 
@@ -120,7 +120,7 @@ namespace VideoOS.CentralSession
             }
             catch (Exception ex)
             {
-                VideoOS.DisplayStatus.Util.Log.Error("ServerController", "exception:" + ex);
+                DisplayStatus.Util.Log.Error("ServerController", "exception:" + ex);
             }
         }
 
@@ -137,7 +137,7 @@ namespace VideoOS.CentralSession
             lock (this.SyncRoot)
             {
                 //loop target servers
-                foreach (VideoOS.DisplayStatus.ServerState.Server s in this.servers.Values)
+                foreach (DisplayStatus.ServerState.Server s in this.servers.Values)
                 {
                     PacketHandler.Instance.getQueue().enq(null, s.GuidHost, "", VideoOS.CentralSession.Msg.Id.OUT_DISCONNECT, null, null);
                 }
@@ -228,7 +228,7 @@ namespace VideoOS.CentralSession
             lock (this.SyncRoot)
             {
                 //loop target servers
-                foreach (VideoOS.DisplayStatus.ServerState.Server s in this.servers.Values)
+                foreach (DisplayStatus.ServerState.Server s in this.servers.Values)
                 {
                     PacketHandler.Instance.getQueue().enq(null, s.GuidHost, "", VideoOS.CentralSession.Msg.Id.OUT_DISCONNECT, null, null);
                 }

@@ -1,0 +1,18 @@
+# Sourced by start.sh and test.sh: lays out a run folder (RUN_DIR, default ./run) holding a copy of
+# the example install, the registry and the service state, and points Mono at the stand-ins.
+top=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
+RUN_DIR=${RUN_DIR:-$top/run}
+INSTALL=$RUN_DIR/install
+ds=$top/001_DisplayStatus
+mkdir -p "$INSTALL/Logs" "$RUN_DIR/services" "$RUN_DIR/registry/LocalMachine/software/surveillancesystem"
+cp -r "$ds/example/." "$INSTALL/"
+cp "$ds/stubs/Adm/bin/Debug/net48/adm.exe" "$INSTALL/"
+sed -i "s|^LogPath=.*|LogPath=$INSTALL/Logs|" "$INSTALL/SurvPro2.ini"
+printf '<values>\n<value name="InstallPath"\ntype="string">%s</value>\n</values>\n' "$INSTALL" \
+	> "$RUN_DIR/registry/LocalMachine/software/surveillancesystem/values.xml"
+# The recording server's service name, as the code's constant holds it; installed and stopped.
+SERVICE_NAME=$(sed -n 's/.*RecorderServerServiceName = "\(.*\)";/\1/p' "$ds/src/DisplayStatus/OEMStrings.cs")
+[ -f "$RUN_DIR/services/$SERVICE_NAME" ] || echo Stopped > "$RUN_DIR/services/$SERVICE_NAME"
+export RUN_DIR INSTALL SERVICE_NAME MONO_IOMAP=all MONO_REGISTRY_PATH=$RUN_DIR/registry SERVICE_STATE_DIR=$RUN_DIR/services
+export MONO_PATH=$ds/stubs/ServiceProcess/bin/Debug/net48
+export LD_LIBRARY_PATH=$ds/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
