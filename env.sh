@@ -5,7 +5,7 @@ RUN_DIR=${RUN_DIR:-$top/run}
 INSTALL=$RUN_DIR/install
 ds=$top/001_DisplayStatus
 mkdir -p "$INSTALL/Logs" "$RUN_DIR/services" "$RUN_DIR/registry/LocalMachine/software/surveillancesystem"
-cp -r "$ds/example/." "$INSTALL/"
+cp -rn "$ds/example/." "$INSTALL/"
 cp "$ds/stubs/Adm/bin/Debug/net48/adm.exe" "$INSTALL/"
 sed -i "s|^LogPath=.*|LogPath=$INSTALL/Logs|" "$INSTALL/SurvPro2.ini"
 printf '<values>\n<value name="InstallPath"\ntype="string">%s</value>\n</values>\n' "$INSTALL" \

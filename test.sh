@@ -7,7 +7,9 @@ export RUN_DIR=$PWD/run/test
 rm -rf "$RUN_DIR"
 . ./env.sh
 set +e
-xvfb-run -a -s "-screen 0 1280x1024x24" mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe \
+# A window manager, as on a desktop: Mono raises Form.Activated only under one.
+xvfb-run -a -s "-screen 0 1280x1024x24" sh -c 'openbox >/dev/null 2>&1 & sleep 1; exec "$@"' run \
+	mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe \
 	tests/bin/Debug/net48/Tests.dll -parallel none -xml "$RUN_DIR/results.xml" "$@"
 status=$?
 python3 - "$RUN_DIR/results.xml" <<'PY'

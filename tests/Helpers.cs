@@ -11,6 +11,21 @@ using System.Windows.Forms;
 
 namespace Tests
 {
+    /// <summary>The DisplayStatus tests share the protocol threads; after the last of them they end as Exit ends them.</summary>
+    [Xunit.CollectionDefinition("DisplayStatus")]
+    public class DisplayStatusCollection : Xunit.ICollectionFixture<ProtocolThreads> { }
+
+    public class ProtocolThreads : IDisposable
+    {
+        public void Dispose()
+        {
+            VideoOS.CentralSession.ServerController.Instance.close();
+        }
+    }
+}
+
+namespace Tests
+{
     /// <summary>What the tests share: the run folder that env.sh lays out, the message loop, private fields, processes.</summary>
     internal static class Helpers
     {
@@ -80,6 +95,14 @@ namespace Tests
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             return output.Trim();
+        }
+
+        /// <summary>Drops the server that a StatusForm added, so that no session reports to the disposed window.</summary>
+        internal static void ForgetServer(Form statusForm)
+        {
+            VideoOS.CentralSession.ServerController controller = VideoOS.CentralSession.ServerController.Instance;
+            lock (controller.SyncRoot)
+                Field<System.Collections.Hashtable>(controller, "servers").Remove(Field<global::DisplayStatus.ServerState.Server>(statusForm, "server").GuidHost);
         }
 
         internal static string Today

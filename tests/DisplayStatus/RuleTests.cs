@@ -12,6 +12,7 @@ using Xunit;
 namespace Tests.DisplayStatus
 {
     /// <summary>The rules the tray's jobs rest on: the product name, the log tail, the log window's file, the server state.</summary>
+    [Collection("DisplayStatus")]
     public class RuleTests
     {
         private static string ProductNameOf(string productInfo)

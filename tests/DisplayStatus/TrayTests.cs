@@ -9,6 +9,7 @@ using Xunit;
 namespace Tests.DisplayStatus
 {
     /// <summary>The tray's jobs, through SystemTray as Main builds it, and the program run as its users start it.</summary>
+    [Collection("DisplayStatus")]
     public class TrayTests
     {
         internal static readonly string Exe = Path.Combine(Helpers.Top, "001_DisplayStatus/src/DisplayStatus/bin/Debug/net48/DisplayStatus.exe");
@@ -21,6 +22,7 @@ namespace Tests.DisplayStatus
             finally
             {
                 Helpers.Field<NotifyIcon>(tray, "WSNotifyIcon").Visible = false;
+                Helpers.ForgetServer(Helpers.Field<Form>(tray, "mStatus"));
                 foreach (string window in new[] { "mRecLog", "mISLog", "mAbout", "mStatus" })
                     Helpers.Field<Form>(tray, window)?.Dispose();
                 tray.Dispose();

@@ -1,0 +1,102 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using DisplayStatus;
+using Xunit;
+
+namespace Tests.DisplayStatus
+{
+    /// <summary>The status window as SystemTray creates it, against the stand-in recording server.</summary>
+    [Collection("DisplayStatus")]
+    public class StatusWindowTests
+    {
+        internal static readonly string ServerExe = Path.Combine(Helpers.Top, "001_DisplayStatus/stubs/RecordingServer/bin/Debug/net48/RecordingServer.exe");
+
+        private static Process StartServer(string password)
+        {
+            string settings = Path.Combine(Helpers.Install, "RecordingServer.settings");
+            string used = Path.Combine(Helpers.Install, "test.settings");
+            File.WriteAllText(used, File.ReadAllText(settings).Replace("password=secret", "password=" + password));
+            Process server = Helpers.Start(ServerExe, "\"" + used + "\"");
+            server.StandardOutput.ReadLine();
+            return server;
+        }
+
+        private static void SetCamera(string id, string status)
+        {
+            string file = Path.Combine(Helpers.Install, "cameras.txt");
+            File.WriteAllLines(file, File.ReadAllLines(file).Select(l => l.StartsWith(id + ";") ? string.Join(";", l.Split(';').Select((f, i) => i == 2 ? status : f)) : l).ToArray());
+        }
+
+        [Fact]
+        public void StatusWindow_FollowsTheServer()
+        {
+            File.WriteAllText(Helpers.ServiceFile, "Stopped");
+            string cameras = File.ReadAllText(Path.Combine(Helpers.Install, "cameras.txt"));
+            string engine = File.ReadAllText(Path.Combine(Helpers.Install, "ImageServer.ini"));
+            Process server = StartServer("secret");
+            SystemTray tray = new SystemTray();
+            try
+            {
+                tray.ShowStatusForm(null, null);
+                Form window = Helpers.Field<Form>(tray, "mStatus");
+                TreeView tree = Helpers.Field<TreeView>(window, "treeView");
+                Func<string, TreeNode> node = name => tree.Nodes.Count == 0 ? null : tree.Nodes[0].Nodes.Cast<TreeNode>().FirstOrDefault(n => n.Text == name);
+                Func<string, Color, bool> coloured = (name, colour) => node(name) != null && node(name).ForeColor == colour;
+
+                Assert.True(Helpers.PumpUntil(() => tree.Nodes.Count == 1 && tree.Nodes[0].ForeColor == Color.Green && coloured("Warehouse", Color.Red)));
+                Assert.Equal("RECORDER1", tree.Nodes[0].Text);
+                Assert.True(coloured("Entrance", Color.Green));
+                Assert.True(coloured("Parking", Color.Gray));
+
+                SetCamera("2", "Failed");
+                Assert.True(Helpers.PumpUntil(() => coloured("Parking", Color.Red)));
+
+                Rectangle place = node("Parking").Bounds;
+                MouseEventArgs pointer = new MouseEventArgs(MouseButtons.None, 0, place.X + 5, place.Y + 3, 0);
+                ToolTip tip = Helpers.Field<ToolTip>(window, "toolTip");
+                Assert.True(Helpers.PumpUntil(() =>
+                {
+                    Helpers.Call(window, "treeView_MouseMove", tree, pointer);
+                    return tip.GetToolTip(tree).Contains("Offline: 00:00:");
+                }));
+                string text = tip.GetToolTip(tree);
+                Assert.Contains("Resolution: 1280x720", text);
+                Assert.Contains("Offline: 1 times", text);
+                Helpers.Call(window, "treeView_MouseLeave", tree, EventArgs.Empty);
+
+                File.WriteAllText(Path.Combine(Helpers.Install, "ImageServer.ini"), engine.Replace("RECORDER1", "RECORDER2"));
+                Assert.True(Helpers.PumpUntil(() => tree.Nodes[0].Text == "RECORDER2"));
+
+                server.Kill();
+                Assert.True(Helpers.PumpUntil(() => tree.Nodes[0].ForeColor == Color.Red && coloured("Entrance", Color.Gray) && coloured("Parking", Color.Gray)));
+                server = StartServer("wrong");
+                Helpers.PumpUntil(() => false, 6000);
+                Assert.Equal(Color.Red, tree.Nodes[0].ForeColor);
+                server.Kill();
+                server = StartServer("secret");
+                Assert.True(Helpers.PumpUntil(() => tree.Nodes[0].ForeColor == Color.Green && coloured("Entrance", Color.Green)));
+
+                Helpers.Field<Button>(window, "ButtonClose").PerformClick();
+                Assert.False(window.Visible);
+                tray.ShowStatusForm(null, null);
+                Assert.Same(window, Helpers.Field<Form>(tray, "mStatus"));
+                Assert.True(window.Visible);
+                Assert.Equal(3, tree.Nodes[0].Nodes.Count);
+            }
+            finally
+            {
+                Helpers.ForgetServer(Helpers.Field<Form>(tray, "mStatus"));
+                server.Kill();
+                File.WriteAllText(Path.Combine(Helpers.Install, "cameras.txt"), cameras);
+                File.WriteAllText(Path.Combine(Helpers.Install, "ImageServer.ini"), engine);
+                Helpers.Field<NotifyIcon>(tray, "WSNotifyIcon").Visible = false;
+                Helpers.Field<Form>(tray, "mStatus").Dispose();
+                tray.Dispose();
+            }
+        }
+    }
+}
