@@ -16,3 +16,13 @@ SERVICE_NAME=$(sed -n 's/.*RecorderServerServiceName = "\(.*\)";/\1/p' "$ds/src/
 export RUN_DIR INSTALL SERVICE_NAME MONO_IOMAP=all MONO_REGISTRY_PATH=$RUN_DIR/registry SERVICE_STATE_DIR=$RUN_DIR/services
 export MONO_PATH=$ds/stubs/ServiceProcess/bin/Debug/net48
 export LD_LIBRARY_PATH=$ds/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
+# The Download Manager's install folder, registered as InstallPath where SSCM.Interface's Factory
+# looks, under the names that 002's OEMStrings holds.
+dmStrings=$top/002_DownloadManager/src/DownloadManager/OEMStrings.cs
+dmKey=$(sed -n 's/.*RegistryLocation = "\(.*\)";/\1/p' "$dmStrings" | sed 's/\\\\/\//g')/$(sed -n 's/.*ProgramName = "\(.*\)";/\1/p' "$dmStrings")
+dmKey=$RUN_DIR/registry/LocalMachine/${dmKey,,}
+DM_INSTALL=$RUN_DIR/downloadmanager
+mkdir -p "$DM_INSTALL" "$dmKey"
+printf '<values>\n<value name="InstallPath"\ntype="string">%s</value>\n</values>\n' "$DM_INSTALL" > "$dmKey/values.xml"
+SSCMMANAGER=$top/002_DownloadManager/src/SSCMManager/bin/Debug/net48/SSCMManager.exe
+export DM_INSTALL SSCMMANAGER

@@ -28,7 +28,15 @@ namespace Tests.DisplayStatus
         private static void SetCamera(string id, string status)
         {
             string file = Path.Combine(Helpers.Install, "cameras.txt");
-            File.WriteAllLines(file, File.ReadAllLines(file).Select(l => l.StartsWith(id + ";") ? string.Join(";", l.Split(';').Select((f, i) => i == 2 ? status : f)) : l).ToArray());
+            Write(file, string.Join("\n", File.ReadAllLines(file).Select(l => l.StartsWith(id + ";") ? string.Join(";", l.Split(';').Select((f, i) => i == 2 ? status : f)) : l)));
+        }
+
+        /// <summary>Writes a file that the program may be reading at that moment.</summary>
+        private static void Write(string file, string text)
+        {
+            for (int attempt = 0; ; attempt++)
+                try { File.WriteAllText(file, text); return; }
+                catch (IOException) when (attempt < 20) { System.Threading.Thread.Sleep(100); }
         }
 
         [Fact]
@@ -68,7 +76,7 @@ namespace Tests.DisplayStatus
                 Assert.Contains("Offline: 1 times", text);
                 Helpers.Call(window, "treeView_MouseLeave", tree, EventArgs.Empty);
 
-                File.WriteAllText(Path.Combine(Helpers.Install, "ImageServer.ini"), engine.Replace("RECORDER1", "RECORDER2"));
+                Write(Path.Combine(Helpers.Install, "ImageServer.ini"), engine.Replace("RECORDER1", "RECORDER2"));
                 Assert.True(Helpers.PumpUntil(() => tree.Nodes[0].Text == "RECORDER2"));
 
                 server.Kill();
@@ -92,7 +100,7 @@ namespace Tests.DisplayStatus
                 Helpers.ForgetServer(Helpers.Field<Form>(tray, "mStatus"));
                 server.Kill();
                 File.WriteAllText(Path.Combine(Helpers.Install, "cameras.txt"), cameras);
-                File.WriteAllText(Path.Combine(Helpers.Install, "ImageServer.ini"), engine);
+                Write(Path.Combine(Helpers.Install, "ImageServer.ini"), engine);
                 Helpers.Field<NotifyIcon>(tray, "WSNotifyIcon").Visible = false;
                 Helpers.Field<Form>(tray, "mStatus").Dispose();
                 tray.Dispose();
