@@ -26,3 +26,5 @@ mkdir -p "$DM_INSTALL" "$dmKey"
 printf '<values>\n<value name="InstallPath"\ntype="string">%s</value>\n</values>\n' "$DM_INSTALL" > "$dmKey/values.xml"
 SSCMMANAGER=$top/002_DownloadManager/src/SSCMManager/bin/Debug/net48/SSCMManager.exe
 export DM_INSTALL SSCMMANAGER
+SSCMREGISTER=$top/003_SSCMRegister/src/SSCMRegister/bin/Debug/net48/SSCMRegister.exe
+export SSCMREGISTER

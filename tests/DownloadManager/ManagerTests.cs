@@ -24,6 +24,12 @@ namespace Tests.DownloadManager
 
         public ManagerTests()
         {
+            Reset();
+        }
+
+        /// <summary>Empties the Download Manager's install folder and removes the page.</summary>
+        internal static void Reset()
+        {
             foreach (string entry in Directory.GetFileSystemEntries(Install))
                 if (Directory.Exists(entry)) Directory.Delete(entry, true); else File.Delete(entry);
             if (File.Exists(Page))
