@@ -8,8 +8,11 @@ mkdir -p "$INSTALL/Logs" "$RUN_DIR/services" "$RUN_DIR/registry/LocalMachine/sof
 cp -rn "$ds/example/." "$INSTALL/"
 cp "$ds/stubs/Adm/bin/Debug/net48/adm.exe" "$INSTALL/"
 sed -i "s|^LogPath=.*|LogPath=$INSTALL/Logs|" "$INSTALL/SurvPro2.ini"
-printf '<values>\n<value name="InstallPath"\ntype="string">%s</value>\n</values>\n' "$INSTALL" \
-	> "$RUN_DIR/registry/LocalMachine/software/surveillancesystem/values.xml"
+# Writes InstallPath=$2 as the only value of the Mono registry key folder $1.
+registerInstallPath() {
+	printf '<values>\n<value name="InstallPath"\ntype="string">%s</value>\n</values>\n' "$2" > "$1/values.xml"
+}
+registerInstallPath "$RUN_DIR/registry/LocalMachine/software/surveillancesystem" "$INSTALL"
 # The recording server's service name, as the code's constant holds it; installed and stopped.
 SERVICE_NAME=$(sed -n 's/.*RecorderServerServiceName = "\(.*\)";/\1/p' "$ds/src/DisplayStatus/OEMStrings.cs")
 [ -f "$RUN_DIR/services/$SERVICE_NAME" ] || echo Stopped > "$RUN_DIR/services/$SERVICE_NAME"
@@ -23,7 +26,7 @@ dmKey=$(sed -n 's/.*RegistryLocation = "\(.*\)";/\1/p' "$dmStrings" | sed 's/\\\
 dmKey=$RUN_DIR/registry/LocalMachine/${dmKey,,}
 DM_INSTALL=$RUN_DIR/downloadmanager
 mkdir -p "$DM_INSTALL" "$dmKey"
-printf '<values>\n<value name="InstallPath"\ntype="string">%s</value>\n</values>\n' "$DM_INSTALL" > "$dmKey/values.xml"
+registerInstallPath "$dmKey" "$DM_INSTALL"
 SSCMMANAGER=$top/002_DownloadManager/src/SSCMManager/bin/Debug/net48/SSCMManager.exe
 export DM_INSTALL SSCMMANAGER
 SSCMREGISTER=$top/003_SSCMRegister/src/SSCMRegister/bin/Debug/net48/SSCMRegister.exe

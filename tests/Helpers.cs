@@ -83,7 +83,13 @@ namespace Tests
         /// <summary>Starts a program under mono with this run's environment, plus the given changes.</summary>
         internal static Process Start(string exe, string arguments, params string[] environment)
         {
-            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+            return StartIn(Environment.CurrentDirectory, exe, arguments, environment);
+        }
+
+        /// <summary>Starts a program under mono in the given folder, with this run's environment plus the given changes.</summary>
+        internal static Process StartIn(string folder, string exe, string arguments, params string[] environment)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = folder };
             for (int i = 0; i < environment.Length; i += 2)
                 info.EnvironmentVariables[environment[i]] = environment[i + 1];
             return Process.Start(info);

@@ -25,10 +25,7 @@ namespace Tests.Register
         /// <summary>Runs SSCMRegister in the component's folder; these runs show no message box.</summary>
         private void Run(string arguments, params string[] environment)
         {
-            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Exe + "\" " + arguments) { UseShellExecute = false, WorkingDirectory = component };
-            for (int i = 0; i < environment.Length; i += 2)
-                info.EnvironmentVariables[environment[i]] = environment[i + 1];
-            Process process = Process.Start(info);
+            Process process = Helpers.StartIn(component, Exe, arguments, environment);
             Assert.True(process.WaitForExit(30000));
             Assert.Equal(0, process.ExitCode);
         }
