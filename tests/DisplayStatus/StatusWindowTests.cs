@@ -39,20 +39,49 @@ namespace Tests.DisplayStatus
                 catch (IOException) when (attempt < 20) { System.Threading.Thread.Sleep(100); }
         }
 
-        [Fact]
-        public void StatusWindow_FollowsTheServer()
+        /// <summary>Runs the job with the stand-in server started and a tray as Main builds it; puts the example install back after.</summary>
+        private static void WithServerAndTray(Action<SystemTray> job)
         {
             File.WriteAllText(Helpers.ServiceFile, "Stopped");
             string cameras = File.ReadAllText(Path.Combine(Helpers.Install, "cameras.txt"));
             string engine = File.ReadAllText(Path.Combine(Helpers.Install, "ImageServer.ini"));
-            Process server = StartServer("secret");
+            server = StartServer("secret");
             SystemTray tray = new SystemTray();
-            try
+            try { job(tray); }
+            finally
+            {
+                Helpers.ForgetServer(Helpers.Field<Form>(tray, "mStatus"));
+                server.Kill();
+                File.WriteAllText(Path.Combine(Helpers.Install, "cameras.txt"), cameras);
+                Write(Path.Combine(Helpers.Install, "ImageServer.ini"), engine);
+                Helpers.Field<NotifyIcon>(tray, "WSNotifyIcon").Visible = false;
+                Helpers.Field<Form>(tray, "mStatus").Dispose();
+                tray.Dispose();
+            }
+        }
+
+        private static Process server;
+
+        private static TreeNode Node(TreeView tree, string name)
+        {
+            return tree.Nodes.Count == 0 ? null : tree.Nodes[0].Nodes.Cast<TreeNode>().FirstOrDefault(n => n.Text == name);
+        }
+
+        /// <summary>Waits until the window's server node is green and its cameras are listed.</summary>
+        private static bool Connected(TreeView tree)
+        {
+            return Helpers.PumpUntil(() => tree.Nodes.Count == 1 && tree.Nodes[0].ForeColor == Color.Green && tree.Nodes[0].Nodes.Count == 3);
+        }
+
+        [Fact]
+        public void StatusWindow_FollowsTheServer()
+        {
+            WithServerAndTray(tray =>
             {
                 tray.ShowStatusForm(null, null);
                 Form window = Helpers.Field<Form>(tray, "mStatus");
                 TreeView tree = Helpers.Field<TreeView>(window, "treeView");
-                Func<string, TreeNode> node = name => tree.Nodes.Count == 0 ? null : tree.Nodes[0].Nodes.Cast<TreeNode>().FirstOrDefault(n => n.Text == name);
+                Func<string, TreeNode> node = name => Node(tree, name);
                 Func<string, Color, bool> coloured = (name, colour) => node(name) != null && node(name).ForeColor == colour;
 
                 Assert.True(Helpers.PumpUntil(() => tree.Nodes.Count == 1 && tree.Nodes[0].ForeColor == Color.Green && coloured("Warehouse", Color.Red)));
@@ -76,7 +105,8 @@ namespace Tests.DisplayStatus
                 Assert.Contains("Offline: 1 times", text);
                 Helpers.Call(window, "treeView_MouseLeave", tree, EventArgs.Empty);
 
-                Write(Path.Combine(Helpers.Install, "ImageServer.ini"), engine.Replace("RECORDER1", "RECORDER2"));
+                string ini = Path.Combine(Helpers.Install, "ImageServer.ini");
+                Write(ini, File.ReadAllText(ini).Replace("RECORDER1", "RECORDER2"));
                 Assert.True(Helpers.PumpUntil(() => tree.Nodes[0].Text == "RECORDER2"));
 
                 server.Kill();
@@ -94,17 +124,34 @@ namespace Tests.DisplayStatus
                 Assert.Same(window, Helpers.Field<Form>(tray, "mStatus"));
                 Assert.True(window.Visible);
                 Assert.Equal(3, tree.Nodes[0].Nodes.Count);
-            }
-            finally
+            });
+        }
+
+        [Fact]
+        public void StatusWindow_ClosedAndDisposed_TheNextWindowStillFollowsTheServer()
+        {
+            WithServerAndTray(tray =>
             {
-                Helpers.ForgetServer(Helpers.Field<Form>(tray, "mStatus"));
-                server.Kill();
-                File.WriteAllText(Path.Combine(Helpers.Install, "cameras.txt"), cameras);
-                Write(Path.Combine(Helpers.Install, "ImageServer.ini"), engine);
-                Helpers.Field<NotifyIcon>(tray, "WSNotifyIcon").Visible = false;
-                Helpers.Field<Form>(tray, "mStatus").Dispose();
-                tray.Dispose();
-            }
+                tray.ShowStatusForm(null, null);
+                Form closed = Helpers.Field<Form>(tray, "mStatus");
+                Assert.True(Connected(Helpers.Field<TreeView>(closed, "treeView")));
+                closed.Close();
+                Assert.True(closed.IsDisposed);
+
+                global::DisplayStatus.ServerState.Camera parking = Helpers.Field<global::DisplayStatus.ServerState.Server>(closed, "server").cameras.Values.Cast<global::DisplayStatus.ServerState.Camera>().Single(c => c.name == "Parking");
+                string before = parking.state;
+                SetCamera("2", "Failed");
+                Assert.True(Helpers.PumpUntil(() => parking.state != before));
+
+                tray.ShowStatusForm(null, null);
+                Form window = Helpers.Field<Form>(tray, "mStatus");
+                TreeView tree = Helpers.Field<TreeView>(window, "treeView");
+                Assert.True(Connected(tree));
+                Assert.True(Helpers.PumpUntil(() => Node(tree, "Parking").ForeColor == Color.Red));
+                SetCamera("1", "Disabled");
+                Assert.True(Helpers.PumpUntil(() => Node(tree, "Entrance").ForeColor == Color.Gray));
+                Helpers.ForgetServer(closed);
+            });
         }
     }
 }

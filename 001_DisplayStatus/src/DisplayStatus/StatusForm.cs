@@ -59,6 +59,8 @@ namespace DisplayStatus
 		{
 			// Status events may arrive on another thread. The call is queued to the UI thread, and
 			// true is returned before the update runs.
+			if (treeView.IsDisposed)
+				return true;
 			if (this.InvokeRequired)
 			{
 				OnNewStatus ons = new OnNewStatus(OnNewStatusEvent);
@@ -79,6 +81,8 @@ namespace DisplayStatus
 		private delegate bool OnNewServerStatus(DisplayStatus.ServerState.Server server);
 		private bool OnNewServerStatusEvent(DisplayStatus.ServerState.Server server)
 		{
+			if (treeView.IsDisposed)
+				return true;
 			if (this.InvokeRequired)
 			{
 				OnNewServerStatus ons = new OnNewServerStatus(OnNewServerStatusEvent);
