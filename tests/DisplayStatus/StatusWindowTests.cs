@@ -20,9 +20,9 @@ namespace Tests.DisplayStatus
             string settings = Path.Combine(Helpers.Install, "RecordingServer.settings");
             string used = Path.Combine(Helpers.Install, "test.settings");
             File.WriteAllText(used, File.ReadAllText(settings).Replace("password=secret", "password=" + password));
-            Process server = Helpers.Start(ServerExe, "\"" + used + "\"");
-            server.StandardOutput.ReadLine();
-            return server;
+            Process started = Helpers.Start(ServerExe, "\"" + used + "\"");
+            started.StandardOutput.ReadLine();
+            return started;
         }
 
         private static void SetCamera(string id, string status)
@@ -60,6 +60,7 @@ namespace Tests.DisplayStatus
             }
         }
 
+        /// <summary>The stand-in server that runs now; a test may restart it.</summary>
         private static Process server;
 
         private static TreeNode Node(TreeView tree, string name)
