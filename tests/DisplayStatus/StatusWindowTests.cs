@@ -42,21 +42,15 @@ namespace Tests.DisplayStatus
         /// <summary>Runs the job with the stand-in server started and a tray as Main builds it; puts the example install back after.</summary>
         private static void WithServerAndTray(Action<SystemTray> job)
         {
-            File.WriteAllText(Helpers.ServiceFile, "Stopped");
             string cameras = File.ReadAllText(Path.Combine(Helpers.Install, "cameras.txt"));
             string engine = File.ReadAllText(Path.Combine(Helpers.Install, "ImageServer.ini"));
             server = StartServer("secret");
-            SystemTray tray = new SystemTray();
-            try { job(tray); }
+            try { TrayTests.WithTray(job); }
             finally
             {
-                Helpers.ForgetServer(Helpers.Field<Form>(tray, "mStatus"));
                 server.Kill();
                 File.WriteAllText(Path.Combine(Helpers.Install, "cameras.txt"), cameras);
                 Write(Path.Combine(Helpers.Install, "ImageServer.ini"), engine);
-                Helpers.Field<NotifyIcon>(tray, "WSNotifyIcon").Visible = false;
-                Helpers.Field<Form>(tray, "mStatus").Dispose();
-                tray.Dispose();
             }
         }
 

@@ -14,7 +14,7 @@ namespace Tests.DisplayStatus
     {
         internal static readonly string Exe = Path.Combine(Helpers.Top, "001_DisplayStatus/src/DisplayStatus/bin/Debug/net48/DisplayStatus.exe");
 
-        private static void WithTray(Action<SystemTray> job)
+        internal static void WithTray(Action<SystemTray> job)
         {
             File.WriteAllText(Helpers.ServiceFile, "Stopped");
             SystemTray tray = new SystemTray();
