@@ -1,5 +1,9 @@
 using System;
 using System.Collections;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using DisplayStatus;
 using DisplayStatus.ServerState;
 using VideoOS.CentralSession;
@@ -62,6 +66,41 @@ namespace Tests.DisplayStatus
             Assert.Equal(two, buf[0]);
             Assert.Equal(0, session.concat(buf));
             Assert.Equal("<?xml", Helpers.Field<string>(session, "receiveBuffer"));
+        }
+
+        [Fact]
+        public void HostSession_JoinsACharacterSplitAcrossReads_AndSendsLongMessages()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            XQueue received = new XQueue();
+            HostSession session = new HostSession(Guid.NewGuid());
+            try
+            {
+                Assert.True(session.connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port.ToString(), received));
+                Assert.False(session.isInactive());
+                using (Socket peer = listener.AcceptSocket())
+                {
+                    // The server speaks UTF-16 after a byte order mark; an odd split cuts a character in two.
+                    string alive = Document("<alive>\u00e6</alive>");
+                    byte[] bytes = new byte[] { 0xFF, 0xFE }.Concat(Encoding.Unicode.GetBytes(alive)).ToArray();
+                    peer.Send(bytes, 0, 41, SocketFlags.None);
+                    System.Threading.Thread.Sleep(200);
+                    peer.Send(bytes, 41, bytes.Length - 41, SocketFlags.None);
+                    Assert.True(Helpers.PumpUntil(() => received.count() != 0, 5000));
+                    Assert.Equal(alive, received.deq().data);
+
+                    string longMessage = Document(new string('x', 6000));
+                    session.getQueue().enq(null, Guid.Empty, "", Msg.Id.IN_DATA, longMessage, null);
+                    byte[] sent = new byte[2 + 2 * longMessage.Length + 2];
+                    peer.ReceiveTimeout = 5000;
+                    for (int count = 0; count < sent.Length; )
+                        count += peer.Receive(sent, count, sent.Length - count, SocketFlags.None);
+                    Assert.Equal(longMessage, Encoding.Unicode.GetString(sent, 2, 2 * longMessage.Length));
+                }
+                Assert.True(Helpers.PumpUntil(() => session.isInactive(), 5000));
+            }
+            finally { session.close(); listener.Stop(); }
         }
 
         [Fact]
@@ -130,7 +169,7 @@ namespace Tests.DisplayStatus
         public void UnknownOrBadData_KeepsOrClosesTheSession()
         {
             Assert.True(Receive("<reply token=\"5\"><base>Error</base><error>no such command</error></reply>"));
-            Assert.False(Receive("<reply token=\"5\"><base>Error</base></reply>"));
+            Assert.True(Receive("<reply token=\"5\"><base>Error</base></reply>"));
             Assert.False(PacketHandler.Instance.dataReceived("<unclosed", sent, "", server.GuidHost, host));
             Assert.False(PacketHandler.Instance.dataReceived("", sent, "", server.GuidHost, host));
         }

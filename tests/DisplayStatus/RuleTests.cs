@@ -15,11 +15,15 @@ namespace Tests.DisplayStatus
     [Collection("DisplayStatus")]
     public class RuleTests
     {
-        private static string ProductNameOf(string productInfo)
+        /// <summary>Reads the product name from an ini that the install gets after iniDelay milliseconds.</summary>
+        private static string ProductNameOf(string productInfo, int iniDelay = 0)
         {
             string folder = Path.Combine(Helpers.RunDir, "product" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "SurvPro2.ini"), "[System]\nProductInfo=" + productInfo + "\n");
+            System.Threading.Tasks.Task ini = System.Threading.Tasks.Task.Delay(iniDelay)
+                .ContinueWith(t => File.WriteAllText(Path.Combine(folder, "SurvPro2.ini"), "[System]\nProductInfo=" + productInfo + "\n"));
+            if (iniDelay == 0)
+                ini.Wait();
             RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\SurveillanceSystem");
             try
             {
@@ -35,6 +39,8 @@ namespace Tests.DisplayStatus
             Assert.Equal("Recorder Plus", ProductNameOf("Video Recorder Plus 6.5, build 7"));
             // A version word with nothing after the digits is not taken for a version.
             Assert.Equal("Recorder 6.5", ProductNameOf("Recorder 6.5"));
+            // An ini that the installer writes a moment later is still found.
+            Assert.Equal("Recorder Plus", ProductNameOf("Recorder Plus 6.5, build 7", 1500));
         }
 
         private static List<string> Tail(LogFetch fetch)
@@ -54,6 +60,9 @@ namespace Tests.DisplayStatus
             Assert.Equal(new[] { "cdefghij" }, Tail(fetch));
             File.AppendAllText(file, "XY");
             Assert.Equal(new[] { "XY" }, Tail(fetch));
+            // A truncated or rotated file is read from its start again.
+            File.WriteAllText(file, "new");
+            Assert.Equal(new[] { "new" }, Tail(fetch));
 
             File.WriteAllText(file, "# head\r\nmsg # cut\r\nnext");
             Assert.Equal(new[] { "# head\r\nmsg\r\nnext" }, Tail(new LogFetch(file)));

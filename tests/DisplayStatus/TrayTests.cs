@@ -35,7 +35,7 @@ namespace Tests.DisplayStatus
         }
 
         [Fact]
-        public void Start_ShowsProductAndState_OnlyOnce_AndNotWithoutIni()
+        public void Start_ShowsProductAndState_OnlyOnce_AndNotWithoutIniOrService()
         {
             WithTray(tray =>
             {
@@ -60,6 +60,15 @@ namespace Tests.DisplayStatus
             Assert.True(withoutIni.WaitForExit(30000));
             Assert.Equal(0, withoutIni.ExitCode);
             Assert.False(SystemTray.InstanceExists());
+
+            File.Delete(Helpers.ServiceFile);
+            try
+            {
+                Process withoutService = Helpers.Start(Exe, "");
+                Assert.True(withoutService.WaitForExit(30000));
+                Assert.Equal(0, withoutService.ExitCode);
+            }
+            finally { File.WriteAllText(Helpers.ServiceFile, "Stopped"); }
         }
 
         [Fact]

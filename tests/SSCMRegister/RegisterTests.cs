@@ -38,7 +38,7 @@ namespace Tests.Register
 
         private string Plugin
         {
-            get { return Path.Combine(component, "plugins", "Fremviser.xml"); }
+            get { return Path.Combine(component, "plugins", "Viewer.xml"); }
         }
 
         [Fact]
@@ -49,12 +49,13 @@ namespace Tests.Register
             Assert.True(File.Exists(Path.Combine(ManagerTests.Install, "Elements", "Client programs", "Viewer", "da-DK", "1.0", "Viewer.txt")));
             Assert.Contains(">Klientprogrammer</a> Fremviser", File.ReadAllText(ManagerTests.Page));
             Assert.Contains(">Client programs</a> Viewer", File.ReadAllText(ManagerTests.Page));
-            Assert.Equal("<plugin id=\"KlientprogrammerFremviserda-DK1.0\"><name>Klientprogrammer</name><subtitle>Fremviser</subtitle><tooltip /><path>Viewer.txt</path></plugin>",
-                File.ReadAllText(Plugin).Replace("\n", "").Replace("  ", ""));
+            string plugin = "<plugin id=\"ClientsViewerda-DK1.0\"><name>Klientprogrammer</name><subtitle>Fremviser</subtitle><tooltip /><path>Viewer.txt</path></plugin>";
+            Assert.Equal(plugin, File.ReadAllText(Plugin).Replace("\n", "").Replace("  ", ""));
 
-            // Without the Download Manager only the plugin XML is written, named by the untranslated product.
+            // Without the Download Manager only the plugin XML is written, the same one.
+            File.Delete(Plugin);
             Run("-i args.xml installcomponent", "MONO_REGISTRY_PATH", Path.Combine(component, "registry"));
-            Assert.Contains("<name>Klientprogrammer</name>", File.ReadAllText(Path.Combine(component, "plugins", "Viewer.xml")));
+            Assert.Equal(plugin, File.ReadAllText(Plugin).Replace("\n", "").Replace("  ", ""));
         }
 
         [Fact]
@@ -62,7 +63,7 @@ namespace Tests.Register
         {
             Run("installcomponent");
             Assert.True(File.Exists(Plugin));
-            Run("uninstallcomponent KlientprogrammerFremviserda-DK1.0 Fremviser");
+            Run("uninstallcomponent ClientsViewerda-DK1.0 Viewer");
             Assert.False(File.Exists(Plugin));
         }
 

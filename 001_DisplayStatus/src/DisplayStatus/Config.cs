@@ -58,8 +58,8 @@ namespace DisplayStatus
 								productinfo += arrayProductinfo[i] + ' ';
                         }
                         // If the loop adds no words, productinfo is still null here and TrimEnd
-                        // throws; the catch below then retries, so path is set but ProductName
-                        // stays null.
+                        // throws; the catch below then ends the loop, as the ini is read, so
+                        // ProductName stays null.
                         productinfo = productinfo.TrimEnd(' ');
                     }
                     else
@@ -91,6 +91,7 @@ namespace DisplayStatus
 				// null and not the default.
 				RegistryKey SubKey = Registry.LocalMachine.OpenSubKey(OEMStrings.InstallRegistryLocation);
 				Value = (string) SubKey.GetValue(propertyName);
+				SubKey.Close();
             }
             catch (ArgumentException) // ignored - default will be used
             {

@@ -88,6 +88,9 @@ namespace DisplayStatus
                     byte[] Buffer = new byte[maxBytes]; // someone notified after many bytes written to file
                     FileStream FileStreamObj = new FileStream(filename,
                         FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                    // A file that shrank (truncated or rotated) is read again from its start.
+                    if (FileStreamObj.Length < previousSeekPosition)
+                        previousSeekPosition = 0;
                     // When more than maxBytes are new since the last read, it jumps ahead to keep
                     // only the newest maxBytes. For example, with Length 50000, previous position
                     // 0 and maxBytes 16384, reading starts at 33616.
@@ -96,8 +99,7 @@ namespace DisplayStatus
                     previousSeekPosition = (int)FileStreamObj.Seek(previousSeekPosition, SeekOrigin.Begin);
                     int Count = FileStreamObj.Read(Buffer, 0, maxBytes);
                     FileStreamObj.Close();
-                    // The next read starts right after the bytes just read. If the file shrinks,
-                    // Seek can move past the end and Read returns 0.
+                    // The next read starts right after the bytes just read.
                     previousSeekPosition += Count;
 
                     char[] chars = System.Text.Encoding.Default.GetChars(Buffer, 0, Count);

@@ -196,11 +196,13 @@ namespace DisplayStatus
 				return Color.Gray;
 			if (camera.state == "Not Responding")
 			{
-				// Each call while "Not Responding" adds one to offLineCount and moves
-				// offLineTickStart to now. This method runs on every status event and every list
-				// rebuild, so repeated calls restart the start tick.
-				camera.offLineCount++;
-				camera.offLineTickStart = DateTime.Now.Ticks;
+				// An outage is counted and its start tick taken only when it begins. This method
+				// runs on every status event and every list rebuild.
+				if (camera.offLineTickStart == 0)
+				{
+					camera.offLineCount++;
+					camera.offLineTickStart = DateTime.Now.Ticks;
+				}
 				return Color.Red;
 			}
 			

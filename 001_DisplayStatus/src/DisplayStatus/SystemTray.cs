@@ -114,8 +114,10 @@ namespace DisplayStatus
             // here.
             InitializeNotifyIcon( );
             // Called once right away so the icon and menu match the service before the first timer
-            // tick.
+            // tick. If it closed the tray (the service cannot be queried), nothing more is set up.
             UpdateServiceStatus();
+            if (IsDisposed)
+                return;
             serviceTimer.Start();
 
             // Created hidden up front. ShowStatusForm only recreates it if the user has closed or
@@ -197,13 +199,27 @@ namespace DisplayStatus
                 if (arg == "-startrecordingserver")
                 {
 					ServiceController sc = new ServiceController("Milestone Recording Server");
-                    sc.Start();
+                    try
+                    {
+                        sc.Start();
+                    }
+                    catch (Exception exc)
+                    {
+                        MessageBox.Show(exc.Message, OEMStrings.ProgramName);
+                    }
                     startTray = false;
                 }
                 if (arg == "-stoprecordingserver")
                 {
 					ServiceController sc = new ServiceController("Milestone Recording Server");
-                    sc.Stop();
+                    try
+                    {
+                        sc.Stop();
+                    }
+                    catch (Exception exc)
+                    {
+                        MessageBox.Show(exc.Message, OEMStrings.ProgramName);
+                    }
                     startTray = false;
                 }
             }
@@ -219,7 +235,9 @@ namespace DisplayStatus
                     // This title is the one InstanceExists searches for. Changing it breaks the
                     // single-instance check.
                     systemTray.Text = "Recording Server Manager";
-                    Application.Run(systemTray);
+                    // A tray that closed itself while it was built (no service) has nothing to run.
+                    if (!systemTray.IsDisposed)
+                        Application.Run(systemTray);
                 }
             }
 		}
@@ -288,7 +306,16 @@ namespace DisplayStatus
 
         public void OpenHelp(object sender, EventArgs e)
         {
-            Process.Start(mSurvDir + Config.Instance.Helpfile);
+            try
+            {
+                Process.Start(mSurvDir + Config.Instance.Helpfile);
+            }
+            catch (Win32Exception we)
+            {
+                // A missing help file or one with no program to open it is reported, and the tray
+                // stays.
+                MessageBox.Show(this, we.Message, null, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+            }
         }
 
         public void ShowAboutBox(object sender, EventArgs e)

@@ -70,6 +70,8 @@ namespace SSCMRegister
                             ShowHelp();
 
                         // Should server restart be suppressed
+                        if (sscmInterface == null)
+                            throw new InvalidOperationException("Download Manager interface not found.");
                         SSCM.Interface.ISSCMResult1_0 result = sscmInterface.StartSuppress();
                         if (result.Success)
                         {
@@ -97,6 +99,8 @@ namespace SSCMRegister
                             ShowHelp();
 
                         string filename = args[i++];
+                        if (sscmInterface == null)
+                            throw new InvalidOperationException("Download Manager interface not found.");
                         // Only the first line is read; it must be the id written by
                         // "startsuppress".
                         using (System.IO.FileStream fileStream = new System.IO.FileStream(filename, System.IO.FileMode.Open))
@@ -308,13 +312,12 @@ namespace SSCMRegister
                 subtitles.Add("en-US", SSCMStringLibrary.SSCMStringLibrary.GetProductString(argGroup, argProduct, argLanguage, enculture));
             }
 
-            // From here argGroup and argProduct hold localized text, and that text, not the raw
-            // key, is passed to the plugin step.
-            argProduct = SSCMStringLibrary.SSCMStringLibrary.GetProductString(argGroup, argProduct, argLanguage, culture);
-            argGroup = SSCMStringLibrary.SSCMStringLibrary.GetGroupStringSingle(argGroup, argLanguage, culture);
+            // argGroup and argProduct keep the raw keys, which the plugin step localizes itself.
+            string localizedProduct = SSCMStringLibrary.SSCMStringLibrary.GetProductString(argGroup, argProduct, argLanguage, culture);
+            string localizedGroup = SSCMStringLibrary.SSCMStringLibrary.GetGroupStringSingle(argGroup, argLanguage, culture);
 
-            titles.Add(argLanguage, argGroup);
-            subtitles.Add(argLanguage, argProduct);
+            titles.Add(argLanguage, localizedGroup);
+            subtitles.Add(argLanguage, localizedProduct);
 
             // We are intending to change
             SSCM.Interface.ISSCMResult1_0 result = sscmInterface.StartAddElement(argReferencedfile, "", onlyenglishproduct, onlyenglishgroup, argVersion, argLanguage, titles, null, subtitles, argShowWithAllLanguages);

@@ -30,7 +30,7 @@ namespace VideoOS.CentralSession
             try
             {
                 mySocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                isClosed = true;
+                isClosed = false;
                 threadStart = new ThreadStart(run);
                 thread = new Thread(threadStart);
                 thread.Name = "ServerRequest:" + host;
@@ -65,6 +65,7 @@ namespace VideoOS.CentralSession
                 }
                 catch (Exception)
                 {
+                    mySocket.Close();
                     mySocket = null;
                     shutDown = true;
                 }
@@ -93,12 +94,14 @@ namespace VideoOS.CentralSession
 
                         if (unicodeChar)
                         {
-                            char[] chars = encoder.GetChars(byteBuf, offset, byteCount);
+                            char[] chars = new char[unicodeDecoder.GetCharCount(byteBuf, offset, byteCount)];
+                            unicodeDecoder.GetChars(byteBuf, offset, byteCount, chars, 0);
                             receiveBuffer += new String(chars);
                         }
                         else
                         {
-                            char[] chars = UTF8encoder.GetChars(byteBuf, offset, byteCount);
+                            char[] chars = new char[UTF8decoder.GetCharCount(byteBuf, offset, byteCount)];
+                            UTF8decoder.GetChars(byteBuf, offset, byteCount, chars, 0);
                             receiveBuffer += new String(chars);
                         }
 
@@ -135,7 +138,7 @@ namespace VideoOS.CentralSession
                         if (retMsg.messageId.Equals("IN_DATA"))
                         {
                             // handle packet
-                            byte[] xxbuf = new byte[10000];
+                            byte[] xxbuf = new byte[UTF8encoder.GetMaxByteCount(retMsg.data.Length) + 4];
                             int xxoffset = 0;
                             int ret;
                             if (unicodeChar)
@@ -225,6 +228,9 @@ namespace VideoOS.CentralSession
 
         private System.Text.UnicodeEncoding encoder = new System.Text.UnicodeEncoding(false, false);
         private System.Text.UTF8Encoding UTF8encoder = new System.Text.UTF8Encoding();
+        // Decoders keep a character that is split across two reads until its last byte arrives.
+        private System.Text.Decoder unicodeDecoder = new System.Text.UnicodeEncoding(false, false).GetDecoder();
+        private System.Text.Decoder UTF8decoder = new System.Text.UTF8Encoding().GetDecoder();
         private bool firstTime = true;
         private bool unicodeChar = true;
         private byte[] byteBuf = new byte[10000];

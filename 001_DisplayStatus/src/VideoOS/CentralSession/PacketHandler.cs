@@ -290,8 +290,8 @@ namespace VideoOS.CentralSession
                                         // after the loop, at the check on ssoSaved.
                                         if(replyToken == null)
                                         {
-                                            ssoId = n["reply"]["object"]["id"].InnerText;
-                                            ssoClassification = n["reply"]["object"]["classification"].InnerText;
+                                            ssoId = ch["object"]["id"].InnerText;
+                                            ssoClassification = ch["object"]["classification"].InnerText;
                                         }
                                         else if(replyToken == LOGIN_TOKEN)
                                         {
@@ -388,10 +388,9 @@ namespace VideoOS.CentralSession
                                         else
                                         {
                                             // A reply with an unknown token is logged only if its
-                                            // base is Error. getNode(ch, "error") returning null
-                                            // throws here and closes the session.
+                                            // base is Error and it carries an error text.
                                             System.Xml.XmlNode base_n3 = getNode(ch,"base");
-                                            if (base_n3 != null && base_n3.InnerText == "Error")
+                                            if (base_n3 != null && base_n3.InnerText == "Error" && getNode(ch, "error") != null)
                                             {
                                                 DisplayStatus.Util.Log.Info("PacketHandler", "Server:" + serverAddress + " returned XML base with error:" + getNode(ch, "error").InnerText);
                                             }
@@ -619,9 +618,8 @@ namespace VideoOS.CentralSession
 
         private void unpackCameraStatus(Guid serverGuid, string server, System.Collections.Hashtable info)
         {
-            // This throws if the object has no id. The exception makes dataReceived return false,
-            // which closes the session.
-            string id = ((string)info["id"]).ToUpper();
+            // An object without an id is ignored.
+            string id = (string)info["id"];
             string classification = (string)info["classification"];
 
             if (classification == "CameraElement" && id != null)
@@ -629,7 +627,7 @@ namespace VideoOS.CentralSession
                 DisplayStatus.ServerState.Server s = ServerController.Instance.getServer(serverGuid);
 
                 if (s != null)
-                    s.CameraStat(id, info);
+                    s.CameraStat(id.ToUpper(), info);
             }
         }
         
