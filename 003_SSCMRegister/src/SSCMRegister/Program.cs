@@ -69,9 +69,12 @@ namespace SSCMRegister
                         if (i >= args.Length)
                             ShowHelp();
 
-                        // Should server restart be suppressed
                         if (sscmInterface == null)
-                            throw new InvalidOperationException("Download Manager interface not found.");
+                        {
+                            System.Windows.Forms.MessageBox.Show("Download Manager interface not found.", rm.GetString("ApplicationName"), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                            continue;
+                        }
+                        // Should server restart be suppressed
                         SSCM.Interface.ISSCMResult1_0 result = sscmInterface.StartSuppress();
                         if (result.Success)
                         {
@@ -100,7 +103,10 @@ namespace SSCMRegister
 
                         string filename = args[i++];
                         if (sscmInterface == null)
-                            throw new InvalidOperationException("Download Manager interface not found.");
+                        {
+                            System.Windows.Forms.MessageBox.Show("Download Manager interface not found.", rm.GetString("ApplicationName"), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                            continue;
+                        }
                         // Only the first line is read; it must be the id written by
                         // "startsuppress".
                         using (System.IO.FileStream fileStream = new System.IO.FileStream(filename, System.IO.FileMode.Open))
