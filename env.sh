@@ -3,7 +3,7 @@
 top=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
 RUN_DIR=${RUN_DIR:-$top/run}
 INSTALL=$RUN_DIR/install
-ds=$top/001_DisplayStatus
+ds=$top/DisplayStatus
 mkdir -p "$INSTALL/Logs" "$RUN_DIR/services" "$RUN_DIR/registry/LocalMachine/software/surveillancesystem"
 cp -rn "$ds/example/." "$INSTALL/"
 cp "$ds/stubs/Adm/bin/Debug/net48/adm.exe" "$INSTALL/"
@@ -20,14 +20,14 @@ export RUN_DIR INSTALL SERVICE_NAME MONO_IOMAP=all MONO_REGISTRY_PATH=$RUN_DIR/r
 export MONO_PATH=$ds/stubs/ServiceProcess/bin/Debug/net48
 export LD_LIBRARY_PATH=$ds/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
 # The Download Manager's install folder, registered as InstallPath where SSCM.Interface's Factory
-# looks, under the names that 002's OEMStrings holds.
-dmStrings=$top/002_DownloadManager/src/DownloadManager/OEMStrings.cs
+# looks, under the names that DownloadManager's OEMStrings holds.
+dmStrings=$top/DownloadManager/src/DownloadManager/OEMStrings.cs
 dmKey=$(sed -n 's/.*RegistryLocation = "\(.*\)";/\1/p' "$dmStrings" | sed 's/\\\\/\//g')/$(sed -n 's/.*ProgramName = "\(.*\)";/\1/p' "$dmStrings")
 dmKey=$RUN_DIR/registry/LocalMachine/${dmKey,,}
 DM_INSTALL=$RUN_DIR/downloadmanager
 mkdir -p "$DM_INSTALL" "$dmKey"
 registerInstallPath "$dmKey" "$DM_INSTALL"
-SSCMMANAGER=$top/002_DownloadManager/src/SSCMManager/bin/Debug/net48/SSCMManager.exe
+SSCMMANAGER=$top/DownloadManager/src/SSCMManager/bin/Debug/net48/SSCMManager.exe
 export DM_INSTALL SSCMMANAGER
-SSCMREGISTER=$top/003_SSCMRegister/src/SSCMRegister/bin/Debug/net48/SSCMRegister.exe
+SSCMREGISTER=$top/SSCMRegister/src/SSCMRegister/bin/Debug/net48/SSCMRegister.exe
 export SSCMREGISTER

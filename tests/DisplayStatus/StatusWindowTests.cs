@@ -13,7 +13,7 @@ namespace Tests.DisplayStatus
     [Collection("DisplayStatus")]
     public class StatusWindowTests
     {
-        internal static readonly string ServerExe = Path.Combine(Helpers.Top, "001_DisplayStatus/stubs/RecordingServer/bin/Debug/net48/RecordingServer.exe");
+        internal static readonly string ServerExe = Path.Combine(Helpers.Top, "DisplayStatus/stubs/RecordingServer/bin/Debug/net48/RecordingServer.exe");
 
         private static Process StartServer(string password)
         {

@@ -12,7 +12,7 @@ namespace Tests.DisplayStatus
     [Collection("DisplayStatus")]
     public class TrayTests
     {
-        internal static readonly string Exe = Path.Combine(Helpers.Top, "001_DisplayStatus/src/DisplayStatus/bin/Debug/net48/DisplayStatus.exe");
+        internal static readonly string Exe = Path.Combine(Helpers.Top, "DisplayStatus/src/DisplayStatus/bin/Debug/net48/DisplayStatus.exe");
 
         internal static void WithTray(Action<SystemTray> job)
         {

@@ -19,7 +19,7 @@ namespace Tests.Register
         public RegisterTests()
         {
             ManagerTests.Reset();
-            Helpers.Shell("cp -r '" + Path.Combine(Helpers.Top, "003_SSCMRegister/example") + "' '" + component + "'");
+            Helpers.Shell("cp -r '" + Path.Combine(Helpers.Top, "SSCMRegister/example") + "' '" + component + "'");
         }
 
         /// <summary>Runs SSCMRegister in the component's folder; these runs show no message box.</summary>
