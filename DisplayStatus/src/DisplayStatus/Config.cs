@@ -205,7 +205,7 @@ namespace DisplayStatus
             {
                 string helpfile = surpro2.IniReadValue("System", "Helpfile");
                 if (helpfile == "")
-                    return "XPE65.chm";
+                    return OEMStrings.HelpFilename;
                 return helpfile;
             }
         }

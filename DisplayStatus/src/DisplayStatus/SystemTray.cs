@@ -108,7 +108,7 @@ namespace DisplayStatus
             else
                 mSurvDir = Config.Instance.Path + "\\";
             
-            mSvc = new ServiceController("Milestone Recording Server");
+            mSvc = new ServiceController(OEMStrings.RecorderServerServiceName);
 
             // Must run before UpdateServiceStatus, which reads mStart, mStop and the icon built
             // here.
@@ -198,7 +198,7 @@ namespace DisplayStatus
             {
                 if (arg == "-startrecordingserver")
                 {
-					ServiceController sc = new ServiceController("Milestone Recording Server");
+					ServiceController sc = new ServiceController(OEMStrings.RecorderServerServiceName);
                     try
                     {
                         sc.Start();
@@ -211,7 +211,7 @@ namespace DisplayStatus
                 }
                 if (arg == "-stoprecordingserver")
                 {
-					ServiceController sc = new ServiceController("Milestone Recording Server");
+					ServiceController sc = new ServiceController(OEMStrings.RecorderServerServiceName);
                     try
                     {
                         sc.Stop();
@@ -234,7 +234,7 @@ namespace DisplayStatus
                     systemTray = new SystemTray();
                     // This title is the one InstanceExists searches for. Changing it breaks the
                     // single-instance check.
-                    systemTray.Text = "Recording Server Manager";
+                    systemTray.Text = OEMStrings.ProgramName;
                     // A tray that closed itself while it was built (no service) has nothing to run.
                     if (!systemTray.IsDisposed)
                         Application.Run(systemTray);
@@ -402,7 +402,7 @@ namespace DisplayStatus
         /// </summary>
         private static void Application_ThreadException(object sender, ThreadExceptionEventArgs e)
         {        
-            string caption = strings != null ? strings.GetString("NAME") : "Recording Server Manager";
+            string caption = strings != null ? strings.GetString("NAME") : OEMStrings.ProgramName;
 
             MessageBox.Show("Application error:" + e.Exception.Message + "\r\n" + e.Exception.StackTrace, caption);
             systemTray.ExitControlForm(null, null);
@@ -531,7 +531,7 @@ namespace DisplayStatus
         public static bool InstanceExists()
         {
 			int hWnd;
-			hWnd = FindWindow(null, "Recording Server Manager");
+			hWnd = FindWindow(null, OEMStrings.ProgramName);
 			return hWnd != 0;
         }
 

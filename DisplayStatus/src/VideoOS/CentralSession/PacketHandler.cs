@@ -172,11 +172,11 @@ namespace VideoOS.CentralSession
                     string ssoClassification = "";
                     int ssoSaved = 0;
                     
-                    // Only children of the root milestoneSurveillance element are handled; a
+                    // Only children of the protocol's root element are handled; a
                     // document with another root is accepted and ignores everything.
-                    foreach(System.Xml.XmlNode n in d.SelectNodes("/milestoneSurveillance"))
+                    foreach(System.Xml.XmlNode n in d.SelectNodes("/" + DisplayStatus.OEMStrings.CentralAPINameSpace))
                     {
-                        if(n.Name == "milestoneSurveillance")
+                        if(n.Name == DisplayStatus.OEMStrings.CentralAPINameSpace)
                         {
                             foreach(System.Xml.XmlNode ch in n)
                             {
