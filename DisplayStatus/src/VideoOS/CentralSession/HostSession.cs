@@ -111,7 +111,7 @@ namespace VideoOS.CentralSession
                             string[] buf = new string[3];
                             if (concat(buf) > 0)
                             {
-                                packetQueue.enq(inQueue, guid, hostIP, "IN_DATA", buf[0], null);
+                                packetQueue.enq(inQueue, guid, hostIP, Msg.Id.IN_DATA, buf[0], null);
                             }
                             else
                             {
@@ -135,44 +135,44 @@ namespace VideoOS.CentralSession
                     if (inQueue.count() != 0)
                     {
                         Msg retMsg = inQueue.deq();
-                        if (retMsg.messageId.Equals("IN_DATA"))
+                        if (retMsg.messageId.Equals(Msg.Id.IN_DATA))
                         {
                             // handle packet
-                            byte[] xxbuf = new byte[UTF8encoder.GetMaxByteCount(retMsg.data.Length) + 4];
-                            int xxoffset = 0;
-                            int ret;
+                            byte[] sendBuffer = new byte[UTF8encoder.GetMaxByteCount(retMsg.data.Length) + 4];
+                            int sendOffset = 0;
+                            int sendLength;
                             if (unicodeChar)
                             {
-                                xxbuf[0] = 255;
-                                xxbuf[1] = 254;
-                                xxoffset = 2;
-                                ret = encoder.GetBytes(retMsg.data, 0, retMsg.data.Length, xxbuf, xxoffset);
+                                sendBuffer[0] = 255;
+                                sendBuffer[1] = 254;
+                                sendOffset = 2;
+                                sendLength = encoder.GetBytes(retMsg.data, 0, retMsg.data.Length, sendBuffer, sendOffset);
                             }
                             else
                             {
-                                ret = UTF8encoder.GetBytes(retMsg.data, 0, retMsg.data.Length, xxbuf, xxoffset);
+                                sendLength = UTF8encoder.GetBytes(retMsg.data, 0, retMsg.data.Length, sendBuffer, sendOffset);
                             }
 
                             if (unicodeChar)
                             {
-                                xxbuf[ret + xxoffset] = 0;
-                                xxbuf[ret + xxoffset + 1] = 0;
-                                ret += 4;
+                                sendBuffer[sendLength + sendOffset] = 0;
+                                sendBuffer[sendLength + sendOffset + 1] = 0;
+                                sendLength += 4;
                             }
-                            int xr = mySocket.Send(xxbuf, 0, ret, SocketFlags.None);
-                            if (xr != ret)
+                            int bytesSent = mySocket.Send(sendBuffer, 0, sendLength, SocketFlags.None);
+                            if (bytesSent != sendLength)
                             {
                                 Console.WriteLine("Debug: UPS .. send did NOT send all bytes !");
-                                int remainingBytes = ret - xr;
+                                int remainingBytes = sendLength - bytesSent;
                                 while (remainingBytes > 0)
                                 {
-                                    int sent = mySocket.Send(xxbuf, xr, remainingBytes, SocketFlags.None);
-                                    xr += sent;
+                                    int sent = mySocket.Send(sendBuffer, bytesSent, remainingBytes, SocketFlags.None);
+                                    bytesSent += sent;
                                     remainingBytes -= sent;
                                 }
                             }
                         }
-                        else if (retMsg.messageId.Equals("OUT_DISCONNECT"))
+                        else if (retMsg.messageId.Equals(Msg.Id.OUT_DISCONNECT))
                         {
                             shutDown = true;
                         }
@@ -186,7 +186,7 @@ namespace VideoOS.CentralSession
                     mySocket.Shutdown(SocketShutdown.Both);
                     mySocket.Close();
                 }
-                packetQueue.enq(inQueue, guid, hostIP, "IN_DISCONNECTED", null, null);
+                packetQueue.enq(inQueue, guid, hostIP, Msg.Id.IN_DISCONNECTED, null, null);
                 Log.Info("HostSession", "connection closed to:" + hostIP);
             }
             catch (Exception e)
@@ -196,7 +196,7 @@ namespace VideoOS.CentralSession
                 mySocket.Close();
 
                 // Other side closes sessions
-                packetQueue.enq(inQueue, guid, hostIP, "IN_DISCONNECTED", null, null);
+                packetQueue.enq(inQueue, guid, hostIP, Msg.Id.IN_DISCONNECTED, null, null);
             }
             isClosed = true;
         }
@@ -206,10 +206,10 @@ namespace VideoOS.CentralSession
             return (inQueue);
         }
 
-        private string XMLstartUnicode = "<?xml version=\"1.0\"?>\r\n<milestoneSurveillance protocolVersion=\"2.0\">";
-        private string XMLendUnicode = "</milestoneSurveillance>\r\n";
-        private string XMLstartUTF8 = "<?xml version=\"1.0\"?><milestoneSurveillance protocolVersion=\"2.0\">";
-        private string XMLendUTF8 = "</milestoneSurveillance>";
+        private string XMLstartUnicode = "<?xml version=\"1.0\"?>\r\n<" + DisplayStatus.OEMStrings.CentralAPINameSpace + " protocolVersion=\"2.0\">";
+        private string XMLendUnicode = "</" + DisplayStatus.OEMStrings.CentralAPINameSpace + ">\r\n";
+        private string XMLstartUTF8 = "<?xml version=\"1.0\"?><" + DisplayStatus.OEMStrings.CentralAPINameSpace + " protocolVersion=\"2.0\">";
+        private string XMLendUTF8 = "</" + DisplayStatus.OEMStrings.CentralAPINameSpace + ">";
 
         internal string XMLstart = "";
         internal string XMLend = "";
@@ -221,7 +221,7 @@ namespace VideoOS.CentralSession
         private ThreadStart threadStart;
         private Thread thread;
         private string receiveBuffer = "";
-        private string endString = "</milestoneSurveillance>";
+        private string endString = "</" + DisplayStatus.OEMStrings.CentralAPINameSpace + ">";
         private XQueue packetQueue;		// outgoing packets enqueued by viewer
         private XQueue inQueue;			// incoming packets enqueued by host session
         private Guid guid;				// gives each Host-Session a unique id

@@ -26,7 +26,7 @@ namespace VideoOS.CentralSession
         internal XQueue retQueue;
         internal string parm;
 
-        // Message ids; HostSession compares and sends the same literals.
+        // Message ids, as PacketHandler and HostSession compare and send them.
         internal class Id
         {
             internal const string IN_DATA = "IN_DATA";
