@@ -197,13 +197,13 @@ namespace VideoOS.CentralSession
                                         
                                     case "bubble":
                                         string spawnTime = null; 
-                                        System.Xml.XmlNode sptn = getNode(ch,"spawnTime");
-                                        System.Xml.XmlNode base_n = getNode(ch,"base");
-                                        if(sptn!=null)
+                                        System.Xml.XmlNode spawnTimeNode = getNode(ch,"spawnTime");
+                                        System.Xml.XmlNode bubbleBase = getNode(ch,"base");
+                                        if(spawnTimeNode!=null)
                                         {
-                                            spawnTime = sptn.InnerText;
+                                            spawnTime = spawnTimeNode.InnerText;
                                             DateTime spawnDT = DateTime.Parse(spawnTime,null, System.Globalization.DateTimeStyles.AllowWhiteSpaces);
-                                            string format = getAttribute(sptn, "format");
+                                            string format = getAttribute(spawnTimeNode, "format");
 
                                             // A spawn time not marked UTC is taken as local time
                                             // and converted. The resulting string is built but not
@@ -220,57 +220,55 @@ namespace VideoOS.CentralSession
                                             DateTime utc = dt.ToUniversalTime();
                                             spawnTime = utc.ToShortDateString() + " " + utc.ToLongTimeString();
                                         }
-                                        System.Xml.XmlNode base_n1 = getNode(ch,"source");
-                                        System.Xml.XmlNode base_n2 = getNode(base_n1,"object");
-                                        if(base_n2 == null)
+                                        System.Xml.XmlNode sourceNode = getNode(ch,"source");
+                                        System.Xml.XmlNode sourceObject = getNode(sourceNode,"object");
+                                        if(sourceObject == null)
                                             break;
-                                        // base_n2["id"] throws if the source object has no id
+                                        // sourceObject["id"] throws if the source object has no id
                                         // child. The exception makes dataReceived return false,
                                         // which closes the session.
-                                        string statobjId = base_n2["id"].InnerText;
+                                        string sourceId = sourceObject["id"].InnerText;
                                         
                                         // A bubble whose base is missing or is XMLBubble counts as
                                         // a server state change; any other base counts as a change
                                         // in an item's status.
-                                        if(base_n!=null && ! base_n.InnerText.Equals("XMLBubble"))
+                                        if(bubbleBase!=null && ! bubbleBase.InnerText.Equals("XMLBubble"))
                                         {
                                             //handle status change message
-                                            string statobjclass = base_n2["object"]["classification"].InnerText;
-                                            string statobjid = base_n2["object"]["id"].InnerText.ToUpper();
-                                            string statobjname = base_n2["object"]["name"].InnerText;
-                                            string statobjstatus = base_n2["object"]["status"].InnerText;
+                                            string objectClass = sourceObject["object"]["classification"].InnerText;
+                                            string objectId = sourceObject["object"]["id"].InnerText.ToUpper();
+                                            string objectName = sourceObject["object"]["name"].InnerText;
+                                            string objectStatus = sourceObject["object"]["status"].InnerText;
 
-                                            string guidstr = "";
+                                            string objectGuid = "";
 
-                                            Guid emptyGuid = Guid.Empty; 
                                             try
                                             {
-                                                guidstr = base_n2["object"]["guid"].InnerText.ToUpper();
-                                                emptyGuid = new Guid(guidstr);
+                                                objectGuid = sourceObject["object"]["guid"].InnerText.ToUpper();
                                             }
                                             catch(Exception ex){}
 
                                             //align id's with server list ids
-                                            statobjid = IDalign(statobjId, statobjid, statobjname, guidstr);
+                                            objectId = IDalign(sourceId, objectId, objectName, objectGuid);
 
                                             // Enabled and Disabled are mapped to the Started and
                                             // Stopped labels used by the display.
-                                            if(statobjstatus == "Enabled")
-                                                statobjstatus = "Started";
-                                            if(statobjstatus == "Disabled")
-                                                statobjstatus = "Stopped";
+                                            if(objectStatus == "Enabled")
+                                                objectStatus = "Started";
+                                            if(objectStatus == "Disabled")
+                                                objectStatus = "Stopped";
 
-                                            DisplayStatus.Util.Log.Debug("PacketHandler", "Status:" + statobjname + "  " + statobjstatus);
+                                            DisplayStatus.Util.Log.Debug("PacketHandler", "Status:" + objectName + "  " + objectStatus);
 
                                             DisplayStatus.ServerState.Server s1 = ServerController.Instance.getServer(serverGuid);
 
                                             if (s1 != null)
-                                                s1.StateChange(statobjid, statobjstatus);
+                                                s1.StateChange(objectId, objectStatus);
                                         }
                                         else
                                         {
                                             //handle server state message
-                                            string serverStatus = base_n2["status"].InnerText;
+                                            string serverStatus = sourceObject["status"].InnerText;
 
                                             DisplayStatus.ServerState.Server bubbleServer = ServerController.Instance.getServer(serverGuid);
 
@@ -296,19 +294,19 @@ namespace VideoOS.CentralSession
                                         else if(replyToken == LOGIN_TOKEN)
                                         {
                                             //handle sign in reply message
-                                            System.Xml.XmlNode tmp = getNode(getNode(ch, "object"), "id");
-                                            if(tmp != null)
-                                                ssoName = tmp.InnerText;
-                                            System.Xml.XmlNode tmp1 = getNode(getNode(ch, "object"), "status");
+                                            System.Xml.XmlNode idNode = getNode(getNode(ch, "object"), "id");
+                                            if(idNode != null)
+                                                ssoName = idNode.InnerText;
+                                            System.Xml.XmlNode statusNode = getNode(getNode(ch, "object"), "status");
 
-                                            if(tmp1==null)
+                                            if(statusNode==null)
                                                 break;
 
-                                            string statobjstatus = tmp1.InnerText;
+                                            string signInStatus = statusNode.InnerText;
 
                                             // Sign-in goes on: status is requested with the
                                             // signed-in id, then the session is marked open.
-                                            if(statobjstatus.Equals("Enabled"))
+                                            if(signInStatus.Equals("Enabled"))
                                             {
                                                 //confirm sign-in, request server status
                                                 ssoSaved = 1; //login OK
@@ -316,7 +314,7 @@ namespace VideoOS.CentralSession
                                                 
                                                 ServerController.Instance.setState(serverGuid, ServerSessionInfo.SessionState.open);
                                             }
-                                            else if (statobjstatus.Equals("Error"))
+                                            else if (signInStatus.Equals("Error"))
                                             {
                                                 //login NOK
                                                 ssoSaved = 2; //login NOK
@@ -333,18 +331,18 @@ namespace VideoOS.CentralSession
                                         else if(replyToken == STATUS_TOKEN)
                                         {
                                             //Reply on Gold = 197002
-                                            System.Xml.XmlNode tmp = getNode(getNode(ch, "object"), "id");
+                                            System.Xml.XmlNode idNode = getNode(getNode(ch, "object"), "id");
                                             
-                                            if(tmp == null)
+                                            if(idNode == null)
                                                 break;
 
-                                            ssoGuid = tmp.InnerText;
+                                            ssoGuid = idNode.InnerText;
                                             
-                                            System.Xml.XmlNode tmp1 = getNode(getNode(ch, "object"), "status");
-                                            if(tmp1 == null)
+                                            System.Xml.XmlNode statusNode = getNode(getNode(ch, "object"), "status");
+                                            if(statusNode == null)
                                                 break;
                                             
-                                            string status = tmp1.InnerText;
+                                            string status = statusNode.InnerText;
                                             // Step two of the handshake: the subscribe reply's
                                             // object id names the status list to request next.
                                             if(status.Equals("Enabled"))
@@ -356,11 +354,11 @@ namespace VideoOS.CentralSession
                                         else if(replyToken == STATUSLIST_TOKEN)
                                         {
                                             //Reply on Gold = 197003
-                                            System.Xml.XmlNode tmp1 = getNode(getNode(getNode(ch, "object"),"statuslist"), "object");
-                                            if(tmp1 == null)
+                                            System.Xml.XmlNode statusListObject = getNode(getNode(getNode(ch, "object"),"statuslist"), "object");
+                                            if(statusListObject == null)
                                                 break;
                                             //unpack the statusList
-                                            unpackStatusList(serverGuid, serverAddress, tmp1);
+                                            unpackStatusList(serverGuid, serverAddress, statusListObject);
                                         }
                                         else if (replyToken == CAMERASTATISTICS_TOKEN)
                                         {
@@ -389,8 +387,8 @@ namespace VideoOS.CentralSession
                                         {
                                             // A reply with an unknown token is logged only if its
                                             // base is Error and it carries an error text.
-                                            System.Xml.XmlNode base_n3 = getNode(ch,"base");
-                                            if (base_n3 != null && base_n3.InnerText == "Error" && getNode(ch, "error") != null)
+                                            System.Xml.XmlNode replyBase = getNode(ch,"base");
+                                            if (replyBase != null && replyBase.InnerText == "Error" && getNode(ch, "error") != null)
                                             {
                                                 DisplayStatus.Util.Log.Info("PacketHandler", "Server:" + serverAddress + " returned XML base with error:" + getNode(ch, "error").InnerText);
                                             }
@@ -450,10 +448,10 @@ namespace VideoOS.CentralSession
 
                                 if(s1!=null)
                                 {
-                                    // The token matches LOGIN_TOKEN, so the reply is routed to the
+                                    // Sent with LOGIN_TOKEN, so the reply is routed to the
                                     // sign-in branch above.
-                                    string login = "<command token=\"197001\">";
-                                    string base_n = "<base>XMLSignIn</base>";
+                                    string login = "<command token=\"" + LOGIN_TOKEN + "\">";
+                                    string bs = "<base>XMLSignIn</base>";
                                     string obj = "<action><commandName>Sign In</commandName><destinations><object><classification>"
                                         + ssoClassification + "</classification><id>" + ssoId
                                         + "</id></object></destinations></action>";
@@ -465,7 +463,7 @@ namespace VideoOS.CentralSession
                                     
                                     // The command is passed to the session queue as IN_DATA with
                                     // hs's XML header and footer around it.
-                                    sender.enq(queue, serverGuid, serverAddress, Msg.Id.IN_DATA, hs.XMLstart + login + base_n + obj + pars + hs.XMLend, null);  //added from client 
+                                    sender.enq(queue, serverGuid, serverAddress, Msg.Id.IN_DATA, hs.XMLstart + login + bs + obj + pars + hs.XMLend, null);  //added from client 
                                 }
                             }
                         }
@@ -499,7 +497,6 @@ namespace VideoOS.CentralSession
                     switch (n.Name)
                     {
                         case "classification":
-                            string dummy = n.InnerText;
                             break;
 
                         case "id":
@@ -507,16 +504,14 @@ namespace VideoOS.CentralSession
                             break;
 
                         case "name":
-                            string dummy1 = n.InnerText;
                             break;
 
                         // A value that cannot be read as base-10 falls back to 60 seconds.
                         case "aliveinterval":
-                            string statobjstatus = n.InnerText;
                             int aliveInterval = 60;
                             try
                             {
-                                aliveInterval = Convert.ToInt32(statobjstatus, 10);
+                                aliveInterval = Convert.ToInt32(n.InnerText, 10);
                             }
                             catch (Exception ex)
                             {
@@ -692,7 +687,7 @@ namespace VideoOS.CentralSession
 
         private void requestStatus(XQueue to, Guid serverGuid, string server, string signinID, HostSession hs)
         {
-            string cmd = "<command token=\"197002\">";
+            string cmd = "<command token=\"" + STATUS_TOKEN + "\">";
             string bs = "<base>XMLSimpleCommand</base>";
             string act = "<action><commandName>Request Status Condenser</commandName><destinations><object><classification>User</classification><id>"
                          + signinID + "</id></object></destinations></action>";
@@ -703,7 +698,7 @@ namespace VideoOS.CentralSession
 
         private void requestStatusList(XQueue to, Guid serverGuid, string server, string statusListID, HostSession hs)
         {
-            string cmd = "<command token=\"197003\">";
+            string cmd = "<command token=\"" + STATUSLIST_TOKEN + "\">";
             string bs = "<base>XMLSimpleCommand</base>";
             string act = "<action><commandName>Request Status</commandName><destinations><object><classification>StatusList</classification><id>"
                          + statusListID + "</id></object></destinations></action>";
