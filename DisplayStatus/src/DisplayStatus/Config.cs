@@ -259,9 +259,8 @@ namespace DisplayStatus
                 // watcher thread; any exception, including a missing subscriber, is swallowed.
                 server.EngineName = Instance.EngineName;
             } // try
-            catch (Exception ex)
+            catch (Exception)
             {
-                string errBuf = ex.Message + "\r\n" + ex.StackTrace;
             } // catch
         } // end TargetFile_Changed
 

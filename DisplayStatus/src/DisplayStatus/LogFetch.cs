@@ -96,7 +96,7 @@ namespace DisplayStatus
                     // 0 and maxBytes 16384, reading starts at 33616.
                     if (FileStreamObj.Length - previousSeekPosition > maxBytes)
                         previousSeekPosition = FileStreamObj.Length - maxBytes;
-                    previousSeekPosition = (int)FileStreamObj.Seek(previousSeekPosition, SeekOrigin.Begin);
+                    previousSeekPosition = FileStreamObj.Seek(previousSeekPosition, SeekOrigin.Begin);
                     int Count = FileStreamObj.Read(Buffer, 0, maxBytes);
                     FileStreamObj.Close();
                     // The next read starts right after the bytes just read.
@@ -134,9 +134,8 @@ namespace DisplayStatus
                     MoreData(this, data.ToString());
                 } // lock
             } // try
-            catch (Exception ex)
+            catch (Exception)
             {
-                string errBuf = ex.Message + "\r\n" + ex.StackTrace;
             } // catch
         } // end TargetFile_Changed
     } // end LogFetch

@@ -91,8 +91,7 @@ namespace DisplayStatus.ServerState
 		internal void Add(Camera camera)
 		{
             // Cameras are keyed by Id string; adding a duplicate Id keeps the existing camera.
-            Object o = cameras[(Object)camera.Id];
-            if (o == null) 
+            if (cameras[camera.Id] == null)
 				cameras[camera.Id] = camera;
 		}
 
@@ -148,7 +147,7 @@ namespace DisplayStatus.ServerState
 		/// </summary>
         internal void CameraStat(string id, Hashtable info)
         {
-            Camera camera = (Camera)cameras[(Object)id];
+            Camera camera = (Camera)cameras[id];
             if (camera != null)
                 camera.StatInfo = info;
         }
@@ -158,8 +157,7 @@ namespace DisplayStatus.ServerState
 		/// </summary>
         internal void CheckDefineItem(string Id, string Name, string Classification, Guid cameraGuid)
         {
-            Object o = cameras[(Object)Id];
-            if (o == null) 
+            if (cameras[Id] == null)
             {
                 cameras[Id] = new Camera(Id, Name, "", cameraGuid, Classification, GuidHost);
             }
@@ -167,7 +165,7 @@ namespace DisplayStatus.ServerState
 
         internal void StateChange(String id, String state)
         {
-            Camera camera = (Camera)cameras[(Object)id];
+            Camera camera = (Camera)cameras[id];
             if (camera != null)
             {
                 camera.state = state;
