@@ -28,18 +28,17 @@ namespace DisplayStatus
 
 		public StatusForm()
 		{
-			Assembly m_assembly;
-			m_assembly = Assembly.GetExecutingAssembly();
+			Assembly assembly = Assembly.GetExecutingAssembly();
 			string baseName = "DisplayStatus";
-			strings = new ResourceManager(baseName+".Resources.Strings", m_assembly);
+			strings = new ResourceManager(baseName+".Resources.Strings", assembly);
 			// Required designer
 			InitializeComponent();
 
 			icons.ImageSize = new System.Drawing.Size(16, 16);
 			// The order sets ImageIndex: 0 server, 1 camera, 2 input.
-			icons.Images.Add(new System.Drawing.Bitmap(m_assembly.GetManifestResourceStream(baseName+".Resources.Server.ico")));
-			icons.Images.Add(new System.Drawing.Bitmap(m_assembly.GetManifestResourceStream(baseName+".Resources.Camera1.ico")));
-			icons.Images.Add(new System.Drawing.Bitmap(m_assembly.GetManifestResourceStream(baseName+".Resources.Input.ico")));
+			icons.Images.Add(new System.Drawing.Bitmap(assembly.GetManifestResourceStream(baseName+".Resources.Server.ico")));
+			icons.Images.Add(new System.Drawing.Bitmap(assembly.GetManifestResourceStream(baseName+".Resources.Camera1.ico")));
+			icons.Images.Add(new System.Drawing.Bitmap(assembly.GetManifestResourceStream(baseName+".Resources.Input.ico")));
 
 			treeView.ImageList = icons;
 

@@ -76,9 +76,9 @@ namespace DisplayStatus
 		public SystemTray()
         {
             // Resource manager
-            Assembly resources = Assembly.GetExecutingAssembly();
-            String class_name = this.GetType().Namespace;
-            strings = new ResourceManager(class_name + ".Resources.Strings", resources);
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            String namespaceName = this.GetType().Namespace;
+            strings = new ResourceManager(namespaceName + ".Resources.Strings", assembly);
 
             try
             {
