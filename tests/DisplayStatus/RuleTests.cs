@@ -79,7 +79,7 @@ namespace Tests.DisplayStatus
                 Assert.Equal(Path.Combine(Helpers.Install, "Logs") + "\\RecordingServer" + Helpers.Today + ".log", form.Text);
                 object before = Helpers.Field<TextBox>(form, "textBoxLog").Tag;
                 typeof(LogForm).GetField("LogFileDate", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(form, "19990101");
-                Helpers.Call(form, "OnMinuteTick", null, EventArgs.Empty);
+                Helpers.Call(form, "timerDate_Tick", null, EventArgs.Empty);
                 Assert.Equal(Helpers.Today, Helpers.Field<string>(form, "LogFileDate"));
                 Assert.NotSame(before, Helpers.Field<TextBox>(form, "textBoxLog").Tag);
                 Assert.True(Helpers.Field<Timer>(form, "timerDate").Enabled);

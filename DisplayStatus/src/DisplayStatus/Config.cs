@@ -14,7 +14,7 @@ namespace DisplayStatus
     internal class Config
     {
         private string path;
-		private IniFile surpro2;
+		private IniFile survPro2;
         private string productinfo = null;
         private FileSystemWatcher fileSystemWatcher;
 		private DisplayStatus.ServerState.Server server;
@@ -30,18 +30,18 @@ namespace DisplayStatus
         internal Config()
         {
             int retryCounter = 10; // seconds
-            while (surpro2 == null && retryCounter > 0)
+            while (survPro2 == null && retryCounter > 0)
             {
                 try
                 {
                     path = ReadRegistryValue("InstallPath", OEMStrings.DefaultProgramPath);
                     if (File.Exists(path + "\\SurvPro2.ini"))
                     {
-                        surpro2 = new IniFile(path + "\\SurvPro2.ini");
+                        survPro2 = new IniFile(path + "\\SurvPro2.ini");
                         retryCounter = 0;
 
                         // Product version and name
-                        string strProductinfo = surpro2.IniReadValue("System", "ProductInfo");
+                        string strProductinfo = survPro2.IniReadValue("System", "ProductInfo");
                         string[] arrayProductinfo = strProductinfo.Split(' ');
                         // A word such as "6.5," or "6.5a" (digit, dot, digit, then a non-digit)
                         // marks the version, and everything from that word on is dropped from the
@@ -78,7 +78,7 @@ namespace DisplayStatus
 
         internal bool ConfigAvailable
         {
-            get { return (path != null && surpro2 != null); }
+            get { return (path != null && survPro2 != null); }
         }
 
         private string ReadRegistryValue(string propertyName, string defaultValue)
@@ -116,14 +116,14 @@ namespace DisplayStatus
 		/// </summary>
 		internal bool MonitorAsService
 		{
-			get { return (surpro2.IniReadValue("General", "MonitorAsService")=="1"); }
+			get { return (survPro2.IniReadValue("General", "MonitorAsService")=="1"); }
 		}
 		/// <summary>
 		/// Get port number that echange uses
 		/// </summary>
         internal string CentralPort
         {
-			get { return surpro2.IniReadValue("AMSettings", "ListenPort"); }
+			get { return survPro2.IniReadValue("AMSettings", "ListenPort"); }
         }
 
 		/// <summary>
@@ -131,7 +131,7 @@ namespace DisplayStatus
 		/// </summary>
         internal string CentralUser
         {
-			get { return surpro2.IniReadValue("AMSettings", "UserName"); }
+			get { return survPro2.IniReadValue("AMSettings", "UserName"); }
         }
 
 		/// <summary>
@@ -139,7 +139,7 @@ namespace DisplayStatus
 		/// </summary>
         internal string CentralPassword
         {
-			get { return surpro2.IniReadValue("AMSettings", "Password"); }
+			get { return survPro2.IniReadValue("AMSettings", "Password"); }
         }
 
 		/// <summary>
@@ -166,7 +166,7 @@ namespace DisplayStatus
 		/// </summary>
         internal string LogPath
         {
-			get { return surpro2.IniReadValue("General", "LogPath"); }
+			get { return survPro2.IniReadValue("General", "LogPath"); }
         }
 
 		/// <summary>
@@ -174,7 +174,7 @@ namespace DisplayStatus
 		/// </summary>
         internal string Version
         {
-			get { return surpro2.IniReadValue("System", "ProductInfo"); }
+			get { return survPro2.IniReadValue("System", "ProductInfo"); }
         }
 
 		/// <summary>
@@ -192,7 +192,7 @@ namespace DisplayStatus
         {
             get
             {
-                string copyright = surpro2.IniReadValue("System", "CopyrightText");
+                string copyright = survPro2.IniReadValue("System", "CopyrightText");
                 if (copyright == "")
                     return "Copyright © 2000-2008 Contoso Video Ltd";
                 return copyright;
@@ -203,7 +203,7 @@ namespace DisplayStatus
         {
             get
             {
-                string helpfile = surpro2.IniReadValue("System", "Helpfile");
+                string helpfile = survPro2.IniReadValue("System", "Helpfile");
                 if (helpfile == "")
                     return OEMStrings.HelpFilename;
                 return helpfile;

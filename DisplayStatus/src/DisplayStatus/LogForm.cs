@@ -91,7 +91,7 @@ namespace DisplayStatus
             // 
             this.timerDate.Enabled = true;
             this.timerDate.Interval = 10000;
-            this.timerDate.Tick += new System.EventHandler(this.OnMinuteTick);
+            this.timerDate.Tick += new System.EventHandler(this.timerDate_Tick);
             // 
             // textBoxLog
             // 
@@ -109,7 +109,7 @@ namespace DisplayStatus
         }
 		#endregion
 
-        private void OnMinuteTick(object sender, System.EventArgs e)
+        private void timerDate_Tick(object sender, System.EventArgs e)
         {
             // The timer ticks every 10 s. When the date changes, the old tail is stopped and a new
             // one starts on the new day's file. StopLogCheck disables the timer, which is why it
