@@ -44,7 +44,7 @@ namespace SSCMRegister
             try
             {
                 int i = 0;
-                int handledsuppression = 0;
+                int handledCommands = 0;
                 // Options run left to right, so "-i" must come before any option that reads the
                 // argument file.
                 while (i < args.Length)
@@ -63,9 +63,9 @@ namespace SSCMRegister
                     }
                     else if (option == "startsuppress")
                     {
-                        // Every recognised command counts here, not just suppression, so any of
-                        // them stops the default install at the end.
-                        handledsuppression++;
+                        // Every recognised command counts here, so any of them stops the default
+                        // install at the end.
+                        handledCommands++;
                         if (i >= args.Length)
                             ShowHelp();
 
@@ -97,7 +97,7 @@ namespace SSCMRegister
                     }
                     else if (option == "stopsuppress")
                     {
-                        handledsuppression++;
+                        handledCommands++;
                         if (i >= args.Length)
                             ShowHelp();
 
@@ -127,13 +127,13 @@ namespace SSCMRegister
                     }
                     else if (option == "installcomponent")
                     {
-                        handledsuppression++;
+                        handledCommands++;
                         InstallComponent();
                     }
                     else if (option == "uninstallcomponent")
                     {
 
-                        handledsuppression++;
+                        handledCommands++;
                         // Takes two values, id then name; the index is advanced after the call
                         // rather than by post-increment.
                         if (i + 1 >= args.Length)
@@ -145,7 +145,7 @@ namespace SSCMRegister
                     }
                     else if (option == "installsystem")
                     {
-                        handledsuppression++;
+                        handledCommands++;
                         if (i + 1 >= args.Length)
                             ShowHelp();
 
@@ -154,7 +154,7 @@ namespace SSCMRegister
                     }
                     else if (option == "uninstallsystem")
                     {
-                        handledsuppression++;
+                        handledCommands++;
                         if (i >= args.Length)
                             ShowHelp();
 
@@ -164,7 +164,7 @@ namespace SSCMRegister
 
                 // Run without any command, the tool performs a component install, so a bare
                 // invocation from the installer still works.
-                if (handledsuppression == 0)
+                if (handledCommands == 0)
                 {
                     InstallComponent();
                 }
@@ -253,9 +253,9 @@ namespace SSCMRegister
                 if (pluginconfiguration != null)
                     argPluginconfiguration = pluginconfiguration.InnerText;
 
-                System.Xml.XmlNode showWithAllLanguagees = document.SelectSingleNode("args/showwithalllanguages");
-                if (showWithAllLanguagees != null)
-                    argShowWithAllLanguages = bool.Parse(showWithAllLanguagees.InnerText);
+                System.Xml.XmlNode showWithAllLanguages = document.SelectSingleNode("args/showwithalllanguages");
+                if (showWithAllLanguages != null)
+                    argShowWithAllLanguages = bool.Parse(showWithAllLanguages.InnerText);
             }
             catch (Exception ex)
             {
@@ -399,35 +399,35 @@ namespace SSCMRegister
 
                 System.Xml.XmlDocument configuration = new System.Xml.XmlDocument();
 
-                System.Xml.XmlNode plugingnode = configuration.CreateElement("plugin");
-                configuration.AppendChild(plugingnode);
+                System.Xml.XmlNode pluginNode = configuration.CreateElement("plugin");
+                configuration.AppendChild(pluginNode);
 
                 // Plugin node
                 System.Xml.XmlAttribute idattribute = configuration.CreateAttribute("id");
                 idattribute.Value = id;
-                plugingnode.Attributes.Append(idattribute);
+                pluginNode.Attributes.Append(idattribute);
                 
                 // Group
                 System.Xml.XmlNode groupnode = configuration.CreateElement("name");
                 groupnode.InnerText = group;
-                plugingnode.AppendChild(groupnode);
+                pluginNode.AppendChild(groupnode);
 
                 // Title
                 System.Xml.XmlNode titlenode = configuration.CreateElement("subtitle");
                 titlenode.InnerText = title;
-                plugingnode.AppendChild(titlenode);
+                pluginNode.AppendChild(titlenode);
 
                 // Tooltip
                 System.Xml.XmlNode tooltipnode = configuration.CreateElement("tooltip");
                 // Left empty but kept so the node always has all four children.
-                plugingnode.AppendChild(tooltipnode);
+                pluginNode.AppendChild(tooltipnode);
 
                 // Path
                 System.Xml.XmlNode pathnode = configuration.CreateElement("path");
                 pathnode.InnerText = argReferencedfile;
-                plugingnode.AppendChild(pathnode);
+                pluginNode.AppendChild(pathnode);
 
-                SSCMPluginInstallHelper.SSCMPluginInstallHelper.InstallPlugin(plugingnode, id, argReferencedfile, argPluginconfiguration, argProduct, argProduct + ".xml");
+                SSCMPluginInstallHelper.SSCMPluginInstallHelper.InstallPlugin(pluginNode, id, argReferencedfile, argPluginconfiguration, argProduct, argProduct + ".xml");
             }
 
         }
