@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Forms;
 using SSCM.Interface;
+using DownloadManager;
 
 namespace SSCMManager
 {
@@ -23,7 +24,7 @@ namespace SSCMManager
                 // Only a failed result shows a dialog; success leaves the manager to run.
                 if (managerResult.Success == false)
                 {
-                    MessageBox.Show(managerResult.ErrorDescription, "Fabrikam XProtect Download Manager", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show(managerResult.ErrorDescription, OEMStrings.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
         }
