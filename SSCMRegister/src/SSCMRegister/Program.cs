@@ -351,9 +351,9 @@ namespace SSCMRegister
                     System.Windows.Forms.MessageBox.Show(string.Format(rm.GetString("InternalError"), ex.Message), rm.GetString("ApplicationName"), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                     return;
                 }
-                SSCM.Interface.ISSCMResult1_0 result2 = sscmInterface.ActionDone(result.CommandId, "ok");
-                if(!result2.Success)
-                    System.Windows.Forms.MessageBox.Show(result2.ErrorDescription, rm.GetString("ApplicationName"), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                SSCM.Interface.ISSCMResult1_0 doneResult = sscmInterface.ActionDone(result.CommandId, "ok");
+                if(!doneResult.Success)
+                    System.Windows.Forms.MessageBox.Show(doneResult.ErrorDescription, rm.GetString("ApplicationName"), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             }
             else if (result.ErrorDescription != "")
             {

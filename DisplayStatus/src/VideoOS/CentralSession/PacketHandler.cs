@@ -260,10 +260,10 @@ namespace VideoOS.CentralSession
 
                                             DisplayStatus.Util.Log.Debug("PacketHandler", "Status:" + objectName + "  " + objectStatus);
 
-                                            DisplayStatus.ServerState.Server s1 = ServerController.Instance.getServer(serverGuid);
+                                            DisplayStatus.ServerState.Server server = ServerController.Instance.getServer(serverGuid);
 
-                                            if (s1 != null)
-                                                s1.StateChange(objectId, objectStatus);
+                                            if (server != null)
+                                                server.StateChange(objectId, objectStatus);
                                         }
                                         else
                                         {
@@ -399,10 +399,10 @@ namespace VideoOS.CentralSession
                                         if (serverSessionValid)
                                         {
                                             System.Collections.Hashtable info = new System.Collections.Hashtable();
-                                            foreach (System.Xml.XmlNode n1 in ch)
+                                            foreach (System.Xml.XmlNode stat in ch)
                                             {
-                                                info.Add(n1.Name, n1.InnerText);
-                                                System.Diagnostics.Trace.WriteLine("server stat: " + n1.Name + "=" + n1.InnerText);
+                                                info.Add(stat.Name, stat.InnerText);
+                                                System.Diagnostics.Trace.WriteLine("server stat: " + stat.Name + "=" + stat.InnerText);
                                             }
 
                                             unpackSystemStatus(serverGuid, serverAddress, info);
@@ -444,9 +444,9 @@ namespace VideoOS.CentralSession
                             if(ssoSaved == 0 && ssoId != "")
                             {
                                 //now reply success on client
-                                DisplayStatus.ServerState.Server s1 = ServerController.Instance.getServer(serverGuid);
+                                DisplayStatus.ServerState.Server server = ServerController.Instance.getServer(serverGuid);
 
-                                if(s1!=null)
+                                if(server!=null)
                                 {
                                     // Sent with LOGIN_TOKEN, so the reply is routed to the
                                     // sign-in branch above.
@@ -458,8 +458,8 @@ namespace VideoOS.CentralSession
                                     // User and password are escaped so that characters like < or &
                                     // cannot break the XML.
                                     string pars = "<parameter><login><user>"
-                                        + System.Security.SecurityElement.Escape(s1.user) + "</user><pass>"  //username in original login
-                                        + System.Security.SecurityElement.Escape(s1.password) + "</pass></login></parameter></command>"; //passwd in original login;
+                                        + System.Security.SecurityElement.Escape(server.user) + "</user><pass>"  //username in original login
+                                        + System.Security.SecurityElement.Escape(server.password) + "</pass></login></parameter></command>"; //passwd in original login;
                                     
                                     // The command is passed to the session queue as IN_DATA with
                                     // hs's XML header and footer around it.

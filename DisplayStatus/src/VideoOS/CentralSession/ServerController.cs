@@ -176,18 +176,18 @@ namespace VideoOS.CentralSession
                     if (ss == ServerSessionInfo.SessionState.closed)
                     {
                         
-                        Server server1 = this.getServer(guid);
+                        Server server = this.getServer(guid);
 
-                        if (server1 != null)
-                            server1.ServerState = "Server Not Responding";
+                        if (server != null)
+                            server.ServerState = "Server Not Responding";
                     }
 
                     if (ss == ServerSessionInfo.SessionState.open)
                     {
-                        Server server1 = this.getServer(guid);
+                        Server server = this.getServer(guid);
 
-                        if (server1 != null)
-                            server1.ServerState = "Server Responding";
+                        if (server != null)
+                            server.ServerState = "Server Responding";
                     }
 
 
